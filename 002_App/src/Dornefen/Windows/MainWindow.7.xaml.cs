@@ -1,0 +1,320 @@
+/*
+ * Starts the VPN in a fixed order of stages and lets the user clear the saved custom DNS setting.
+ * StartVpnAsync first checks a guard built from flags shared with the rest of the window. It then
+ * checks the tunnel service, the subscription profile, the selected region and the stored access
+ * code, and validates the server with the catalog. After that it opens a session, builds a
+ * DeviceGate from the decrypted transport settings, and starts XrayRunner and then TunnelClient on
+ * top of it, followed by health checks and a heartbeat. lastStage tracks progress so every failure
+ * is logged with the stage it reached, and the finally block runs recovery whenever _vpnConnected
+ * was never set. SaveDnsSettingsClick deletes the active DNS file and refreshes the DNS view.
+ */
+using System;
+using System.IO;
+using System.Net.Http;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using App.Faults;
+using App.Pipes;
+using App.Resources;
+
+namespace Dornefen.Windows;
+
+public partial class MainWindow
+{
+    async Task StartVpnAsync(bool silent)
+    {
+        // Any of these flags makes the call do nothing, so a second start while connecting,
+        // connected or stopping, or while an update or exit is pending, returns at once.
+        if (!_updatePolicy.CanStart || _vpnConnecting || _vpnConnected || _vpnStopping ||
+            _updateRequired || _downloadingUpdate || _exitRequested)
+        {
+            return;
+        }
+
+        // _vpnConnecting is set before the first await, so repeated clicks hit the guard above.
+        // The token source lives in a field where it can be reached to cancel the start, and the
+        // finally block disposes and clears it.
+        _vpnConnecting = true;
+        _vpnStartCancel = new CancellationTokenSource();
+        CancellationToken ct = _vpnStartCancel.Token;
+        RefreshView();
+
+        string? failureMessage = null;
+        var failureIcon = MessageBoxImage.Warning;
+        // lastStage is moved forward before each phase and appended to the log entry in every
+        // catch block, so a failure reports the last phase entered.
+        string lastStage = StringTable.GetString643();
+        try
+        {
+            try
+            {
+                ReportError(StringTable.GetString644());
+                await TunnelClient.EnsureServiceAsync(ct);
+                lastStage = StringTable.GetString645();
+                // The profile must be valid and Expires must lie strictly in the future; an expiry
+                // equal to now counts as expired.
+                if (_profile is not { IsValid: true } || _profile.Expires <= DateTimeOffset.UtcNow)
+                {
+                    throw new ClientException(StringTable.GetString646());
+                }
+
+                // The region box must hold a ComboBoxItem whose Tag is a boxed long of at least 1;
+                // an int tag or a value of 0 fails the pattern and aborts the start.
+                if (RegionSelector.SelectedItem is not ComboBoxItem selected ||
+                    selected.Tag is not long serverId || serverId < 1)
+                {
+                    throw new ClientException(StringTable.GetString647());
+                }
+
+                // Only the two cached values are accepted for the saved region; any other value
+                // aborts with a ClientException.
+                string language = ReadSavedRegion();
+                if (language != StringTable.CachedString315() && language != StringTable.CachedString68())
+                {
+                    throw new ClientException(StringTable.GetString648());
+                }
+
+                string? accessCode = ActivationStore.Load();
+                if (string.IsNullOrWhiteSpace(accessCode))
+                {
+                    throw new ClientException(StringTable.GetString649());
+                }
+
+                _vpnAccessCode = accessCode;
+
+                lastStage = StringTable.GetString650();
+                ReportError($"{StringTable.GetString651()}{serverId.ToString(System.Globalization.CultureInfo.InvariantCulture)}");
+                // The validation document is disposed right after the check, since JsonDocument
+                // holds pooled buffers. The server is accepted only if ContainsInboundPort finds
+                // serverId in the document.
+                using (JsonDocument validationDocument = await CatalogClient.ValidateAsync(accessCode, ct))
+                {
+                    if (!JsonHelpers.ContainsInboundPort(validationDocument.RootElement, serverId))
+                    {
+                        ReportError($"{StringTable.GetString652()}{serverId.ToString(System.Globalization.CultureInfo.InvariantCulture)}");
+                        throw new ClientException(StringTable.GetString653());
+                    }
+                }
+
+                ReportError($"{StringTable.GetString654()}{serverId.ToString(System.Globalization.CultureInfo.InvariantCulture)}");
+                lastStage = StringTable.GetString655();
+                ReportError($"{StringTable.GetString656()}{serverId.ToString(System.Globalization.CultureInfo.InvariantCulture)}{StringTable.GetString657()}{language}");
+                await MonitorConnectionAsync(ct);
+                ServerConnection lease = await CatalogClient
+                    .OpenVpnSessionAsync(accessCode, serverId, language, ct);
+                // The lease is stored before later steps can fail, and its SessionId is what the
+                // heartbeat uses once connected.
+                _vpnLease = lease;
+                ReportError($"{StringTable.GetString658()}{_vpnLease.ServerId}");
+
+                ConnectionOptions payload =
+                    await ConnectionOptions.DecryptTransportConfigurationAsync(_vpnLease.ImportText, ct);
+                // The gate is built from the decrypted payload and validated before anything
+                // starts. The same payload and gate go to XrayRunner, and that XrayRunner instance
+                // is passed into TunnelClient, so the transport must be started first.
+                _deviceGate = new DeviceGate(payload);
+                _deviceGate.Validate();
+                ReportError(StringTable.GetString659());
+                lastStage = StringTable.GetString660();
+                ReportError(StringTable.GetString661());
+                _xrayTransport = new XrayRunner();
+                await _xrayTransport
+                    .StartAsync(payload, _deviceGate, ct);
+                ReportError(StringTable.GetString662());
+
+                lastStage = StringTable.GetString614();
+                ReportError(StringTable.GetString663());
+                await MonitorConnectionAsync(ct);
+                _tunEngine = new TunnelClient();
+                // DNS status is reset on every attempt: _verifiedDns is set only after the probe
+                // succeeds, and _dnsProbeFailed only when the probe throws without cancellation.
+                _verifiedDns = null;
+                _dnsProbeFailed = false;
+                var dnsServers = ReadActiveDnsServer();
+                await _tunEngine.StartAsync(payload, _xrayTransport, ct, dnsServers);
+                // With no active DNS server the probe is skipped and _verifiedDns stays null. A
+                // probe failure while the token is still live becomes a ClientException, so it
+                // reaches the validation handler with its message, while a cancelled probe falls
+                // through to the cancellation handlers.
+                if (dnsServers is not null)
+                {
+                    try
+                    {
+                        await RunInBackgroundAsync(ct);
+                        _verifiedDns = dnsServers;
+                    }
+                    catch (Exception exception) when (!ct.IsCancellationRequested)
+                    {
+                        _dnsProbeFailed = true;
+                        ReportError(StringTable.GetString664() + exception.GetType().Name);
+                        throw new ClientException(StringTable.GetString665());
+                    }
+                }
+
+                ReportError(StringTable.GetString666());
+                lastStage = StringTable.GetString667();
+                await ExecuteCommandAsync(_deviceGate, _tunEngine, ct);
+                await MonitorConnectionAsync(ct);
+                // From here on the finally block no longer runs RecoverConnectionAsync.
+                _vpnConnected = true;
+                _vpnHealthClient?.Dispose();
+                // Any earlier health client is disposed and replaced. The new one skips the system
+                // proxy, does not follow redirects, recycles pooled connections every 45 seconds
+                // and abandons each request after 12 seconds.
+                _vpnHealthClient = new HttpClient(new SocketsHttpHandler
+                {
+                    UseProxy = false,
+                    AllowAutoRedirect = false,
+                    PooledConnectionLifetime = TimeSpan.FromSeconds(45),
+                })
+                { Timeout = TimeSpan.FromSeconds(12) };
+                ReportError($"{StringTable.GetString668()}{payload.NodeId}");
+                _healthFailures = 0;
+                // The failure count restarts at zero, and the first health check falls due 5
+                // seconds after connecting.
+                _nextHealthAt = DateTimeOffset.UtcNow.AddSeconds(5);
+                _connectedNodeId = payload.NodeId;
+                UpdateFlagIcon();
+                // The heartbeat has its own token source, separate from the start token that
+                // finally disposes, so it outlives this method; its task is stored rather than
+                // awaited.
+                _vpnLifeCancel = new CancellationTokenSource();
+                _vpnHeartbeat = ActivateKeyAsync(accessCode,
+                    _vpnLease.SessionId, _vpnLifeCancel.Token);
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                // Cancellation through the start token is only logged; silent starts also record a
+                // status, and no dialog is prepared.
+                ReportError(StringTable.GetString669() + lastStage);
+                if (silent)
+                {
+                    WriteStartupStatus(StringTable.GetString670());
+                }
+            }
+            catch (OperationCanceledException)
+            {
+                // An OperationCanceledException not caused by the start token, such as an
+                // HttpClient timeout, produces dialog text in interactive mode.
+                ReportError(StringTable.GetString671() + lastStage);
+                if (silent)
+                {
+                    WriteStartupStatus(StringTable.GetString672());
+                }
+                else
+                {
+                    failureMessage = StringTable.GetString673();
+                }
+            }
+            catch (ProtocolException)
+            {
+                ReportError(StringTable.GetString687());
+                await StartVpnAsync(silent);
+            }
+            catch (ClientException validation)
+            {
+                // A message containing any of the four phrases also clears the desired-VPN flag
+                // through SetVpnDesired(false); other validation failures leave it unchanged.
+                // Interactive failures here use the Information icon.
+                ReportError($"{StringTable.GetString674()}{lastStage}{StringTable.GetString675()}{validation.Message}");
+                if (validation.Message.Contains(StringTable.GetString676(), StringComparison.OrdinalIgnoreCase) ||
+                    validation.Message.Contains(StringTable.GetString677(), StringComparison.OrdinalIgnoreCase) ||
+                    validation.Message.Contains(StringTable.GetString678(), StringComparison.OrdinalIgnoreCase) ||
+                    validation.Message.Contains(StringTable.GetString679(), StringComparison.OrdinalIgnoreCase))
+                {
+                    SetVpnDesired(false);
+                }
+
+                if (silent)
+                {
+                    WriteStartupStatus(StringTable.GetString680() + validation.Message);
+                }
+                else
+                {
+                    failureMessage = validation.Message;
+                    failureIcon = MessageBoxImage.Information;
+                }
+            }
+            catch (Exception exception)
+            {
+                // Unexpected errors log only the exception type name and its HResult, formatted
+                // with a format string from the table, and never the message.
+                ReportError(StringTable.GetString681() + lastStage + StringTable.GetString682() + exception.GetType().Name +
+                    StringTable.GetString683() + exception.HResult.ToString(StringTable.GetString684()));
+                if (silent)
+                {
+                    WriteStartupStatus(StringTable.GetString685());
+                }
+                else
+                {
+                    failureMessage = StringTable.GetString686();
+                }
+            }
+        }
+        finally
+        {
+            // Every path that did not reach _vpnConnected, including cancellation, runs
+            // RecoverConnectionAsync before the connecting flag is cleared.
+            if (!_vpnConnected)
+            {
+                await RecoverConnectionAsync();
+            }
+
+            _vpnStartCancel?.Dispose();
+            _vpnStartCancel = null;
+            _vpnConnecting = false;
+            RefreshView();
+            // After a failed start the region list is reloaded unless the app is exiting or needs
+            // an update; LoadRegionsAsync is started without being awaited.
+            if (!_vpnConnected && !_exitRequested && !_updateRequired)
+            {
+                LoadRegionsAsync();
+            }
+
+            if (silent && _vpnConnected)
+            {
+                WriteStartupStatus(StringTable.GetString688());
+            }
+        }
+
+        // If the VPN is still desired, the message goes to the subtitle and startup status instead
+        // of a box. A message box appears only when the desired flag is off, for example after a
+        // matching ClientException cleared it, and nothing connected.
+        if (failureMessage is not null && !silent && _vpnDesired && !_exitRequested && !_updateRequired)
+        {
+            StatusSubtitle.Text = failureMessage + StringTable.GetString689();
+            WriteStartupStatus(failureMessage);
+        }
+        else if (failureMessage is not null && !silent && !_vpnConnected && !_exitRequested)
+        {
+            System.Windows.MessageBox.Show(this, failureMessage, StringTable.GetString690(), MessageBoxButton.OK, failureIcon);
+        }
+    }
+
+    async void SaveDnsSettingsClick(object sender, RoutedEventArgs _)
+    {
+        // Nothing happens unless an active DNS file exists and DnsCanChange allows a change.
+        if (!HasActiveDnsFile() || !DnsCanChange)
+        {
+            return;
+        }
+
+        // Only IO and access errors are caught and shown as DNS feedback; any other exception
+        // escapes this async void handler.
+        try
+        {
+            File.Delete(DnsActiveFile);
+            UpdateDnsView();
+            DnsSaveFeedback.Visibility = Visibility.Collapsed;
+            await CheckForUpdatesAsync();
+        }
+        catch (Exception exception)
+            when (exception is IOException or UnauthorizedAccessException)
+        {
+            ShowDnsFeedback(StringTable.GetString691(), Error);
+        }
+    }
+}
