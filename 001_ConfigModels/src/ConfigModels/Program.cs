@@ -7,6 +7,7 @@ using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
 using App.Text;
+using Dornefen.TunnelService;
 
 namespace ConfigModels;
 

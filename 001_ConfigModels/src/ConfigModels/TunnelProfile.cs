@@ -2,9 +2,9 @@ using System.Net;
 using System.Text.RegularExpressions;
 using App.Text;
 
-namespace ConfigModels;
+namespace Dornefen.TunnelService;
 
-internal sealed record TunnelProfile(string GatewayRouteExclusion, int SocksPort, string SocksUsername, string SocksPassword)
+internal sealed record TunnelProfile(string GatewayRouteExclusion, int SocksPort, string SocksUsername, string SocksPassword, string? DnsServer = null)
 {
     /// <summary>
     /// The route exclusion must be exactly "address/prefix", with a fixed prefix per address

@@ -18,6 +18,7 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using App.Resources;
+using Dornefen.TunnelService;
 
 namespace TunnelControl
 {
@@ -290,7 +291,7 @@ namespace TunnelControl
                             {
                                 return;
                             }
-                            // The fingerprint is optional: when absent or JSON null the profile
+                            // The DNS server is optional: when absent or JSON null the profile
                             // gets null; any non-string value rejects the request.
                             if (!profileElement.TryGetProperty(propertyName: StringTable.GetString100(), value: out JsonElement fingerprintElement) || fingerprintElement.ValueKind == JsonValueKind.Null)
                             {
@@ -416,7 +417,7 @@ namespace TunnelControl
         /// </summary>
         private static ServiceReply StartTunnel(Dornefen.TunnelService.TunnelProfile profile, int ownerProcessId)
         {
-            if (profile == null || !profile.Valid())
+            if (profile == null || !profile.IsValid())
             {
                 return new ServiceReply(false, false, StringTable.GetString26());
             }
