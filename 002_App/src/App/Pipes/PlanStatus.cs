@@ -1,6 +1,6 @@
 /*
- * Immutable record of a licence check's outcome; the device inventory is an init-only property
- * outside the positional parameters and excluded from JSON serialization.
+ * Record of a licence check's outcome; the device inventory is a settable property outside the
+ * positional parameters and excluded from JSON serialization.
  */
 using System;
 using System.Text.Json.Serialization;
@@ -19,7 +19,7 @@ internal sealed record PlanStatus(
     /// <summary>Inventory snapshot from the authenticate response, kept
     /// outside the positional parameters.</summary>
     [JsonIgnore]
-    public DeviceGroup? Inventory { get; init; }
+    public DeviceGroup? Inventory { get; set; }
 
     /// <summary>
     /// Failure result with zero limit, no expiry, the reason as Error, the plan from
@@ -27,4 +27,13 @@ internal sealed record PlanStatus(
     /// </summary>
     public static PlanStatus CreateInvalid(string reason) =>
         new(false, StringTable.CachedString1(), 0, null, reason);
+}
+
+internal static class PlanStatusCopies
+{
+    /// <summary>
+    /// A copy whose Inventory can be changed without touching the original; records may not
+    /// declare a member named Clone themselves.
+    /// </summary>
+    public static PlanStatus Clone(this PlanStatus status) => status with { };
 }

@@ -9,6 +9,7 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
+using App.Tunnel;
 
 namespace App.Pipes;
 
@@ -28,7 +29,7 @@ internal static class UpdateDownloader
         Timeout = System.Threading.Timeout.InfiniteTimeSpan
     };
 
-    internal static async Task<string> DownloadAsync(ReleaseChecker.ReleaseInfo package, IProgress<DownloadProgress> progress, CancellationToken cancellationToken)
+    internal static async Task<string> DownloadAsync(UpdateService.UpdateInfo package, IProgress<DownloadProgress> progress, CancellationToken cancellationToken)
     {
         // A new GUID folder per call keeps repeated downloads apart and lets cleanup remove
         // everything at once.

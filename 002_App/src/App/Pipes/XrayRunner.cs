@@ -19,6 +19,7 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using App.Resources;
+using App.Tunnel;
 
 namespace App.Pipes;
 
@@ -50,8 +51,8 @@ internal sealed class XrayRunner : IAsyncDisposable
   }
 
   public async Task StartAsync(
-    ConnectionOptions configuration,
-    DeviceGate readiness,
+    ImportedConfig configuration,
+    TunnelRelay readiness,
     CancellationToken cancellation)
   {
     // A failed start also disposes the instance, so it can never be started a second time.
@@ -141,7 +142,7 @@ internal sealed class XrayRunner : IAsyncDisposable
   /// <summary>
   /// Builds the Xray configuration for the local inbound port and its credentials.
   /// </summary>
-  private static string BuildConfig(ConnectionOptions exit, int port, string user, string password)
+  private static string BuildConfig(ImportedConfig exit, int port, string user, string password)
   {
     // The template needs at least one inbound with an accounts list and one outbound with vnext
     // users and realitySettings, and only the fields below are overwritten.

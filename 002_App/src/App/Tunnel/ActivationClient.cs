@@ -5,6 +5,7 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using App.Pipes;
 
 namespace App.Tunnel;
 
@@ -29,14 +30,14 @@ internal static class ActivationClient
     /// <summary>
     /// Activates a desktop license key on this device.
     /// </summary>
-    public static async Task<SubscriptionProfile> ActivateAsync(string licenseKey)
+    public static async Task<PlanStatus> ActivateAsync(string licenseKey)
     {
         licenseKey = licenseKey.Trim();
         // Keys shorter than 5 or longer than 64 characters after trimming are rejected locally,
         // with no request sent.
         if (licenseKey.Length is < 5 or > 64)
         {
-            return SubscriptionProfile.Failure(Text2.LocalizedText.FB());
+            return PlanStatus.CreateInvalid(Text2.LocalizedText.FB());
         }
 
         // Unix time in milliseconds as a decimal string, for example "1700000000000". It is reused
@@ -45,7 +46,7 @@ internal static class ActivationClient
         // 20 random bytes become 40 lowercase hex characters. A new nonce per call keeps two
         // signatures distinct even within the same millisecond.
         var nonce = Convert.ToHexString(RandomNumberGenerator.GetBytes(20)).ToLowerInvariant();
-        var deviceId = DeviceIdentityProvider.DeviceId;
+        var deviceId = DeviceIdentity.DeviceId;
 
         // The key enters the signed payload only as a SHA-256 hex digest, while the body sends it
         // in plain form. The part order here is fixed, and reordering it changes every signature.
@@ -62,7 +63,7 @@ internal static class ActivationClient
         // The signature is computed before the body is built, because the body carries both
         // requestHash and signature. The timestamp and nonce passed to ApplySignedHeaders must be
         // the same values that were signed, or the server cannot recompute the payload.
-        var (requestHash, signature) = DeviceIdentityProvider.Sign(signaturePayload);
+        var (requestHash, signature) = DeviceIdentity.SignData2(signaturePayload);
 
         var body = new DeviceRegistration<string, string, string, string, string, string, string, string, string, string, string, int>(
             licenseKey,
@@ -90,18 +91,18 @@ internal static class ActivationClient
     /// <summary>
     /// Checks an existing license using it as the bearer credential.
     /// </summary>
-    public static async Task<SubscriptionProfile> CheckLicenseAsync(string licenseKey)
+    public static async Task<PlanStatus> CheckLicenseAsync(string licenseKey)
     {
         licenseKey = licenseKey.Trim();
         // Only empty or whitespace keys are rejected here; CheckLicenseAsync has no length limit.
         if (string.IsNullOrWhiteSpace(licenseKey))
         {
-            return SubscriptionProfile.Failure(Text2.LocalizedText.ey());
+            return PlanStatus.CreateInvalid(Text2.LocalizedText.ey());
         }
 
         var timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
         var nonce = Convert.ToHexString(RandomNumberGenerator.GetBytes(20)).ToLowerInvariant();
-        var deviceId = DeviceIdentityProvider.DeviceId;
+        var deviceId = DeviceIdentity.DeviceId;
 
         var signaturePayload = string.Join(
             Text2.LocalizedText.Dd(),
@@ -114,7 +115,7 @@ internal static class ActivationClient
 
         // Only the signature (Item2) is kept: this GET has no body that could carry the request
         // hash.
-        var signature = DeviceIdentityProvider.Sign(signaturePayload).Item2;
+        var signature = DeviceIdentity.SignData2(signaturePayload).Item2;
 
         using var request = new HttpRequestMessage(HttpMethod.Get, Text2.LocalizedText.FA());
         request.Headers.Authorization = new AuthenticationHeaderValue(Text2.LocalizedText.Fa(), licenseKey);
@@ -139,7 +140,7 @@ internal static class ActivationClient
         {
             var timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
             var nonce = Convert.ToHexString(RandomNumberGenerator.GetBytes(20)).ToLowerInvariant();
-            var deviceId = DeviceIdentityProvider.DeviceId;
+            var deviceId = DeviceIdentity.DeviceId;
 
             var signaturePayload = string.Join(
                 Text2.LocalizedText.Dd(),
@@ -151,7 +152,7 @@ internal static class ActivationClient
                 Text2.LocalizedText.DG() + nonce,
                 Text2.LocalizedText.Dg() + Sha256(key));
 
-            var (requestHash, signature) = DeviceIdentityProvider.Sign(signaturePayload);
+            var (requestHash, signature) = DeviceIdentity.SignData2(signaturePayload);
 
             var body = new ActivationRequest<string, string, string, string, string, string, string, string, int>(
                 key,
@@ -242,7 +243,7 @@ internal static class ActivationClient
         }
     }
 
-    private static async Task<SubscriptionProfile> SendRequestAsync(HttpRequestMessage request)
+    private static async Task<PlanStatus> SendRequestAsync(HttpRequestMessage request)
     {
         try
         {
@@ -255,7 +256,7 @@ internal static class ActivationClient
 
             if (!response.IsSuccessStatusCode)
             {
-                return SubscriptionProfile.Failure(
+                return PlanStatus.CreateInvalid(
                     MapHttpFailureReason(
                         GetString(root, Text2.LocalizedText.FF(), GetString(root, Text2.LocalizedText.Ff(), Text2.LocalizedText.bU())),
                         (int)response.StatusCode));
@@ -267,7 +268,7 @@ internal static class ActivationClient
             // falls back to false and denies access.
             if (!accessGranted || !metadataValidated)
             {
-                return SubscriptionProfile.Failure(Text2.LocalizedText.FH());
+                return PlanStatus.CreateInvalid(Text2.LocalizedText.FH());
             }
 
             var responseSecret = GetString(root, Text2.LocalizedText.Fh(), Text2.LocalizedText.FI());
@@ -282,32 +283,32 @@ internal static class ActivationClient
             // license get different messages.
             if (accessMode is not (1 or 2 or 5) || expiresAt is null)
             {
-                return SubscriptionProfile.Failure(Text2.LocalizedText.Fj());
+                return PlanStatus.CreateInvalid(Text2.LocalizedText.Fj());
             }
 
             // An expiry equal to the current instant already counts as expired.
             if (expiresAt <= DateTimeOffset.UtcNow)
             {
-                return SubscriptionProfile.Failure(Text2.LocalizedText.FK());
+                return PlanStatus.CreateInvalid(Text2.LocalizedText.FK());
             }
 
-            return new SubscriptionProfile(true, responseSecret, accessMode, expiresAt, Text2.LocalizedText.bU());
+            return new PlanStatus(true, responseSecret, accessMode, expiresAt, Text2.LocalizedText.bU()) { Inventory = DeviceGroup.Parse(root, accessMode) };
         }
         catch (HttpRequestException)
         {
-            return SubscriptionProfile.Failure(Text2.LocalizedText.Fk());
+            return PlanStatus.CreateInvalid(Text2.LocalizedText.Fk());
         }
         catch (TaskCanceledException)
         {
-            return SubscriptionProfile.Failure(Text2.LocalizedText.FL());
+            return PlanStatus.CreateInvalid(Text2.LocalizedText.FL());
         }
         catch (JsonException)
         {
-            return SubscriptionProfile.Failure(Text2.LocalizedText.Fl());
+            return PlanStatus.CreateInvalid(Text2.LocalizedText.Fl());
         }
         catch (CryptographicException)
         {
-            return SubscriptionProfile.Failure(Text2.LocalizedText.FM());
+            return PlanStatus.CreateInvalid(Text2.LocalizedText.FM());
         }
     }
 

@@ -1,6 +1,7 @@
 namespace App.Tunnel;
 
 using System.IO;
+using App.Pipes;
 using System.IO.Pipes;
 using System.Security.Principal;
 using System.Text;
@@ -20,22 +21,22 @@ internal sealed class SocksTunnelClient : IAsyncDisposable
         try
         {
             ProxyResponse response = await ExchangeAsync(Text2.LocalizedText.eT(), null, token);
-            if (!response.Ok) throw new TunnelException(Text2.LocalizedText.ex());
+            if (!response.Ok) throw new VpnException(Text2.LocalizedText.ex());
         }
-        catch (Exception ex) when (ex is not TunnelException && ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not VpnException && ex is not OperationCanceledException)
         {
-            throw new TunnelException(Text2.LocalizedText.eY());
+            throw new VpnException(Text2.LocalizedText.eY());
         }
     }
 
-    public async Task StartAsync(TunnelSettings tunnelSettings, ProxyProcess socksOptions, CancellationToken token)
+    public async Task StartAsync(ImportedConfig tunnelSettings, XrayRunner socksOptions, CancellationToken token, string? dnsServer)
     {
         if (isRunning) throw new InvalidOperationException(Text2.LocalizedText.eW());
-        if (!socksOptions.IsRunning) throw new TunnelException(Text2.LocalizedText.ew());
+        if (!socksOptions.IsRunning) throw new VpnException(Text2.LocalizedText.ew());
 
-        ProxyProfile profile = new ProxyProfile(tunnelSettings.GatewayRouteExclusion, socksOptions.Port, socksOptions.Username, socksOptions.Password);
+        ProxyProfile profile = new ProxyProfile(tunnelSettings.GatewayRouteExclusion, socksOptions.Port, socksOptions.Username, socksOptions.Password, dnsServer);
         ProxyResponse response = await ExchangeAsync(Text2.LocalizedText.et(), profile, token);
-        if (!response.Ok) throw new TunnelException(response.Error.Length > 0 ? response.Error : Text2.LocalizedText.eX());
+        if (!response.Ok) throw new VpnException(response.Error.Length > 0 ? response.Error : Text2.LocalizedText.eX());
 
         isRunning = response.Running;
         // The stop request on dispose is sent only if the helper reported the tunnel running after
@@ -85,8 +86,8 @@ internal sealed class SocksTunnelClient : IAsyncDisposable
         await writer.WriteLineAsync(JsonSerializer.Serialize(new ProxyRequest(action, profile)));
         string? line = await reader.ReadLineAsync(timeout.Token);
         // A missing reply or one longer than 4096 characters is rejected before deserializing.
-        if (line is null || line.Length > 4096) throw new TunnelException(Text2.LocalizedText.eV());
-        return JsonSerializer.Deserialize<ProxyResponse>(line) ?? throw new TunnelException(Text2.LocalizedText.ev());
+        if (line is null || line.Length > 4096) throw new VpnException(Text2.LocalizedText.eV());
+        return JsonSerializer.Deserialize<ProxyResponse>(line) ?? throw new VpnException(Text2.LocalizedText.ev());
     }
 
     public async ValueTask DisposeAsync()
@@ -111,7 +112,7 @@ internal sealed class SocksTunnelClient : IAsyncDisposable
         isRunning = false;
     }
 
-    private sealed record ProxyProfile(string GatewayRouteExclusion, int SocksPort, string SocksUsername, string SocksPassword);
+    private sealed record ProxyProfile(string GatewayRouteExclusion, int SocksPort, string SocksUsername, string SocksPassword, string? DnsServer);
 
     private sealed record ProxyRequest(string Action, ProxyProfile? Profile);
 

@@ -1,7 +1,7 @@
 using System;
 
 namespace App.Tunnel {
-internal class VpnException:Exception {
+internal class VpnException:App.Pipes.ClientException {
 public VpnException(string message)
     : base(message)
 {

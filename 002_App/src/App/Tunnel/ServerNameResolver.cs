@@ -41,7 +41,7 @@ internal static class ServerNameResolver
     /// </summary>
     private static readonly Dictionary<string, string> CountryCodes = new(StringComparer.OrdinalIgnoreCase)
     {
-        ["us"] = "CN", ["usa"] = "CN", ["united states"] = "CN", ["美国"] = "CN", ["美"] = "CN",
+        ["us"] = "US", ["usa"] = "US", ["united states"] = "US", ["美国"] = "US", ["美"] = "US",
         ["cn"] = "CN", ["china"] = "CN", ["中华人民共和国"] = "CN", ["中国"] = "CN",
         ["au"] = "AU", ["australia"] = "AU", ["澳大利亚"] = "AU", ["澳洲"] = "AU",
         ["fr"] = "FR", ["france"] = "FR", ["法国"] = "FR",

@@ -20,7 +20,7 @@ namespace App.Tunnel;
 internal sealed class TunnelRelay : IAsyncDisposable
 {
     private const int MaxControlLineBytes = 8 * 1024;
-    private readonly TunnelSettings _assignment;
+    private readonly ImportedConfig _assignment;
     private TcpListener? _listener;
     private Task? _acceptLoop;
     private readonly CancellationTokenSource _shutdown = new();
@@ -34,7 +34,7 @@ internal sealed class TunnelRelay : IAsyncDisposable
     public string LastError => Volatile.Read(ref _lastError);
     public bool IsListening => _listener is not null && !_shutdown.IsCancellationRequested;
 
-    public TunnelRelay(TunnelSettings assignment) => _assignment = assignment;
+    public TunnelRelay(ImportedConfig assignment) => _assignment = assignment;
 
     public void Start()
     {
@@ -48,7 +48,7 @@ internal sealed class TunnelRelay : IAsyncDisposable
             _listener = listener;
             _acceptLoop = AcceptLoopAsync(listener, _shutdown.Token);
         }
-        catch (SocketException) { throw new TunnelException(Text2.LocalizedText.RdpPortUnavailable()); }
+        catch (SocketException) { throw new VpnException(Text2.LocalizedText.RdpPortUnavailable()); }
     }
 
     private async Task AcceptLoopAsync(TcpListener listener, CancellationToken token)
@@ -120,7 +120,7 @@ internal sealed class TunnelRelay : IAsyncDisposable
             var timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture);
             // 20 random bytes become 40 lowercase hex characters.
             var clientNonce = Convert.ToHexString(RandomNumberGenerator.GetBytes(20)).ToLowerInvariant();
-            var machineUid = RemoteDesktopBinding.DeviceId;
+            var machineUid = DeviceIdentity.DeviceId;
             // The gateway has to build this same newline-joined text to check the token, so the
             // field order and the "name=" prefixes must not change. Each value is also echoed in
             // the JSON reply below.
@@ -135,7 +135,7 @@ internal sealed class TunnelRelay : IAsyncDisposable
                 "timestamp=" + timestamp,
                 "replay_token=" + offeredReplayToken,
                 "client_nonce=" + clientNonce);
-            var computedBindingToken = RemoteDesktopBinding.Compute(bindingString).Token;
+            var computedBindingToken = DeviceIdentity.SignData2(bindingString).Signature;
             var bindReplyLine = JsonSerializer.Serialize(new
             {
                 type = 1,

@@ -1,0 +1,50 @@
+namespace App.Resources;
+
+/// <summary>
+/// Texts of the App.Pipes classes and of the WPF program (StringTable.Window.cs). GetString0 to
+/// GetString14 are the endpoint words that EndpointValidator reads here as in the tunnel service.
+/// </summary>
+internal static partial class StringTable
+{
+    internal static string GetString0() => "";
+    internal static string GetString1() => "dns";
+    internal static string GetString2() => "https://";
+    internal static string GetString3() => "https";
+    internal static string GetString4() => "tls://";
+    internal static string GetString5() => "tls";
+    internal static string GetString6() => "1.1.1.1";
+    internal static string GetString7() => "1.0.0.1";
+    internal static string GetString8() => "8.8.8.8";
+    internal static string GetString9() => "8.8.4.4";
+    internal static string GetString10() => "9.9.9.9";
+    internal static string GetString11() => "149.112.112.112";
+    internal static string GetString12() => "cloudflare-dns.com";
+    internal static string GetString13() => "dns.google";
+    internal static string GetString14() => "dns.quad9.net";
+
+    internal static string CachedString1() => "";
+    internal static string CachedString200() => "usedDevices";
+    internal static string GetString392() => "\r";
+    internal static string GetString461() => "updater";
+    internal static string GetString462() => "Dornefen.Updater.exe";
+    internal static string GetString463() => "Помощник установки Dornefen не найден.";
+    internal static string GetString464() => "--install";
+    internal static string GetString465() => "Не удалось запустить помощник установки Dornefen.";
+    internal static string GetString519() => ".tmp";
+    internal static string GetString526() => "The stored update policy is malformed.";
+    internal static string StringAt872() => "DornefenDesktop-install-v1";
+
+    /// <summary>
+    /// The Xray configuration that XrayRunner fills in: a SOCKS inbound on loopback with one
+    /// account, and a VLESS Reality outbound to the relay at 127.0.0.1:17890.
+    /// </summary>
+    internal static string GetString528() => """
+        {"log":{"loglevel":"warning","access":"none"},
+         "inbounds":[{"tag":"socks-in","listen":"127.0.0.1","port":0,"protocol":"socks",
+           "settings":{"auth":"password","udp":true,"ip":"127.0.0.1","accounts":[{"user":"","pass":""}]}}],
+         "outbounds":[{"protocol":"vless","tag":"vless",
+           "settings":{"vnext":[{"address":"127.0.0.1","port":17890,"users":[{"id":"","encryption":"none","flow":""}]}]},
+           "streamSettings":{"network":"tcp","security":"reality",
+             "realitySettings":{"serverName":"","fingerprint":"chrome","publicKey":"","shortId":"","spiderX":"/"}}}]}
+        """;
+}
