@@ -73,7 +73,7 @@ public partial class App : Application
                     {
                         // If the window isn't loaded yet, the request is parked for
                         // ConsumePendingActivation.
-                        if (MainWindow is MainWindow window && window.IsLoaded) window.ShowFromTray();
+                        if (MainWindow is MainWindow window && window.IsLoaded) window.OnTrayOpen();
                         else _activationPending = true;
                     });
                 }

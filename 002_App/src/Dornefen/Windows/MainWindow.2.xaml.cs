@@ -21,7 +21,7 @@ namespace Dornefen.Windows;
 
 public partial class MainWindow : Window
 {
-    static void SetAutoConnectShortcut(bool enabled)
+    static void SetAutoStart(bool enabled)
     {
         // Disabling only deletes an existing shortcut, so turning it off when no shortcut exists
         // does nothing and raises no error.
@@ -76,7 +76,7 @@ public partial class MainWindow : Window
     /// </summary>
     static bool IsWindowsLogonStartup => Environment.GetCommandLineArgs().Skip(1).Any(argument => argument.Equals("--startup", StringComparison.OrdinalIgnoreCase));
 
-    static void RecordStartupStatus(string status)
+    static void WriteStartupStatus(string status)
     {
         try
         {
@@ -207,7 +207,7 @@ public partial class MainWindow : Window
     /// </summary>
     bool DnsCanChange => !_dnsChanging && !_vpnConnecting && !_vpnStopping && !_manualConnectPending && !_recoveryBusy && !_updateRequired && !_downloadingUpdate && !_exitRequested;
 
-    void UpdateDnsStatus()
+    void RefreshDnsState()
     {
         if (DnsRuntimeStatus == null || DnsToggleButton == null) return;
 
@@ -338,14 +338,14 @@ public partial class MainWindow : Window
         _pantherState = state;
     }
 
-    void PopulateRegionPage()
+    void RebuildRegionPage()
     {
         if (RegionPageItems == null || RegionSelector == null) return;
         // Only items whose Tag is a long above zero become entries, so items with any other Tag
         // are left out of the page.
         RegionPageItems.ItemsSource = RegionSelector.Items.OfType<ComboBoxItem>()
             .Where(item => item.Tag is long id && id > 0)
-            .Select(item => new RegionPageEntry(item.Tag!, item.Content?.ToString() ?? "", item.Uid)).ToArray();
+            .Select(item => new RegionPageEntry((long)item.Tag!, DisplayForRegion(item.Content?.ToString() ?? "", item.Uid))).ToArray();
     }
 
     void OpenRegionPage(object sender, RoutedEventArgs e)
@@ -359,7 +359,7 @@ public partial class MainWindow : Window
         // A height of 50 or less leaves too little room, so the picker is not opened.
         if (targetHeight <= 50) return;
 
-        PopulateRegionPage();
+        RebuildRegionPage();
         RegionPickerView.Height = targetHeight;
         // Hidden rather than Collapsed keeps these controls' layout space, so the card position
         // measured above stays valid.

@@ -28,6 +28,7 @@ using System.Windows.Media.Media3D;
 using System.Windows.Threading;
 using App.Pipes;
 using App.Resources;
+using App.Tunnel;
 using WF = System.Windows.Forms;
 using Docs = System.Windows.Documents;
 namespace Dornefen.Windows {
@@ -74,6 +75,7 @@ DateTimeOffset _lastCatalogLoad=DateTimeOffset.MinValue;
 readonly VersionGate _updatePolicy=new(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),StringTable.CachedString22(),StringTable.CachedString313()),20261053);
 public MainWindow(){
 InitializeComponent();
+ConnectLayoutEvents();
 BuildInfoLabel.Text=StringTable.CachedString314();
 }
 /// <summary>
@@ -87,11 +89,14 @@ if(!RegionSelector.IsEnabled)return;
 var item=RegionSelector.Items.OfType<ComboBoxItem>().FirstOrDefault(candidate=>candidate.IsEnabled&&candidate.Tag is long id&&id==preferred);
 if(item is null) {RebuildRegionPage();return;}
 RegionSelector.SelectedItem=item;
+RememberPreferredRegion(preferred);
+ClosePicker();
+}
+void RememberPreferredRegion(long preferred){
 // The id is written with invariant culture, so ReadSavedServerId parses the same digits under any
 // locale.
 try{Directory.CreateDirectory(Path.GetDirectoryName(PreferredServerPath)!);File.WriteAllText(PreferredServerPath,preferred.ToString(CultureInfo.InvariantCulture));}
 catch(Exception ex) when(ex is IOException or UnauthorizedAccessException){ReportError(StringTable.CachedString262()+ex.GetType().Name);}
-CloseRegionPicker();
 }
 static string PreferredServerPath=>Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),StringTable.CachedString22(),StringTable.CachedString263());
 /// <summary>
@@ -134,7 +139,7 @@ return;
 if(TrayUpdateLocked){
 AddSeparator();
 AddDisabledLabel(StringTable.CachedString266());
-AddMenuItem(StringTable.CachedString267(),()=>ConnectVpnAsync(true),()=>!_exitRequested&&!_downloadingUpdate,false);
+AddMenuItem(StringTable.CachedString267(),()=>ConnectVpnAsync(true,false),()=>!_exitRequested&&!_downloadingUpdate,false);
 AddSeparator();
 AddMenuItem(StringTable.CachedString268(),DisconnectVpn,()=>!_exitRequested,false);
 return;
@@ -172,13 +177,13 @@ AddSeparator();
 AddMenuItem(StringTable.CachedString281(),()=>ShowPage(ActivationStep.Home),()=>TrayReady,false);
 AddMenuItem(StringTable.CachedString282(),()=>ShowPage(ActivationStep.Settings),()=>TrayReady,false);
 AddMenuItem(StringTable.CachedString283(),()=>StartActivation(this,new RoutedEventArgs()),()=>TrayCanActivate,false);
-AddMenuItem(StringTable.CachedString284(),()=>RefreshServiceStatusAsync(),()=>TrayReady,false);
+AddMenuItem(StringTable.CachedString284(),()=>PingApiAsync(),()=>TrayReady,false);
 AddSeparator();
 AddMenuItem(StringTable.CachedString285(),()=>OpenRegionSettings(this,new RoutedEventArgs()),()=>TrayCanChangeRegion,false);
-AddMenuItem(StringTable.CachedString286(),()=>OnAutoConnectToggleClicked(this,new RoutedEventArgs()),()=>TrayReady,IsAutoConnectEnabled());
+AddMenuItem(StringTable.CachedString286(),()=>OnDnsToggleClicked(this,new RoutedEventArgs()),()=>TrayReady,IsAutoConnectEnabled());
 AddMenuItem(StringTable.CachedString287(),()=>OnSettingsRefreshClicked(this,new RoutedEventArgs()),()=>TrayReady,false);
 AddSeparator();
-AddMenuItem(StringTable.CachedString288(),()=>ConnectVpnAsync(true),()=>TrayReady,false);
+AddMenuItem(StringTable.CachedString288(),()=>ConnectVpnAsync(true,false),()=>TrayReady,false);
 AddMenuItem(StringTable.CachedString289(),()=>OnSupportClicked(this,new RoutedEventArgs()),()=>TrayReady,false);
 AddMenuItem(StringTable.CachedString290(),()=>OpenExternalLink(this,new RoutedEventArgs()),()=>TrayReady,false);
 AddMenuItem(StringTable.CachedString291(),()=>OpenDisclosureLink(this,new RoutedEventArgs()),()=>TrayReady,false);
@@ -212,7 +217,7 @@ catch{return false;}
 /// required mode with the same version text, it only brings the window up and the view is not
 /// reset. A required offer hides Later and shows Exit.
 /// </summary>
-void ShowUpdateOffer(ReleaseChecker.ReleaseInfo? release,bool required){
+void ShowUpdateOffer(UpdateService.UpdateInfo? release,bool required){
 if(_downloadingUpdate||_exitRequested)return;
 if(release==_offeredRelease&&UpdateRequiredView.Visibility==Visibility.Visible&&UpdateOfferContent.Visibility==Visibility.Visible&&(UpdateExitButton.Visibility==Visibility.Visible)==required&&UpdateVersionText.Text==release?.Version){if(!IsVisible)ShowWindow();return;}
 _offeredRelease=release;UpdateVersionText.Text=release?.Version??StringTable.CachedString296();
@@ -254,12 +259,12 @@ _vpnMonitor.Tick+=OnVpnHealthTick;
 _vpnMonitor.Start();
 RefreshView();
 // StartProbeAsync runs on the thread pool, not the UI thread.
-Task.Run(StartProbeAsync);
+Task.Run(DelegateCache.SharedInstance.StartProbeAsync);
 }
 void RefreshView(){
 // Returns early until the named elements exist.
 if(HomePanther is null||ConnectButton is null)return;
-UpdateStatusFromNetwork();
+RefreshPanther();
 RefreshDnsState();
 SetConnectedVisual(_vpnConnected&&!_vpnStopping);
 StatusHeading.Text=_vpnConnected?StringTable.CachedString270():_vpnConnecting?StringTable.CachedString302():StringTable.CachedString269();
@@ -334,7 +339,7 @@ internal void OnTrayOpen(){
 ShowWindow();
 ConnectVpnAsync(false,false);
 if(!_vpnConnected&&!_vpnConnecting&&!HasActiveServer){LoadRegionsAsync();return;}
-RefreshServiceStatusAsync();
+PingApiAsync();
 }
 void HideWindow(){
 ShowInTaskbar=false;Hide();
@@ -357,7 +362,7 @@ _tray=null;
 /// Stops the clock, unhooks network events and removes the tray icon before the base close runs.
 /// </summary>
 protected override void OnClosed(EventArgs e){
-StopClock();
+PauseConnectionClock();
 StopNetworkWatch();
 DisposeTrayIcon();
 base.OnClosed(e);

@@ -308,7 +308,7 @@ namespace Dornefen.Windows
 
         private static bool ParseDnsResponse(string text, out string server)
         {
-            return DnsConfiguration.TryParse(text, out server, out _, out _, out _);
+            return TunnelControl.EndpointValidator.TryParseEndpoint(text, out server, out _, out _, out _);
         }
 
         /// <summary>

@@ -29,121 +29,12 @@ namespace Dornefen.Windows;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Element references are used by ConnectLayoutEvents and the handlers, so they must be
-    /// assigned before it runs, or the first subscription that touches an unset one throws
-    /// NullReferenceException.
-    /// </summary>
-    internal Border ConnectedSurfaceTint;
-    internal System.Windows.Shapes.Ellipse ConnectedBackgroundBloom;
-    internal ScaleTransform ConnectionBloomScale;
-    internal System.Windows.Shapes.Path ConnectedLowerWhitePanel;
-    internal Grid MainContentRoot;
-    internal StackPanel BrandHeader;
-    internal Button TitleCloseButton;
-    internal Button TitleHideButton;
-    internal Grid SplashView;
-    internal Grid HomeView;
-    internal TextBlock StatusHeading;
-    internal Grid ConnectedDurationPanel;
-    internal System.Windows.Shapes.Ellipse TimerSoftGlow;
-    internal TextBlock ConnectionElapsedText;
-    internal TextBlock StatusSubtitle;
-    internal Image HomePanther;
-    internal StackPanel HomeLowerControls;
-    internal Border RegionCardBorder;
-    internal Grid ServerGlobeIcon;
-    internal System.Windows.Shapes.Ellipse ServerFlagIcon;
-    internal ComboBox RegionSelector;
-    internal Button OpenRegionPageButton;
-    internal Button ConnectButton;
-    internal ScrollViewer SettingsView;
-    internal TextBlock SubscriptionName;
-    internal TextBlock SubscriptionExpiry;
-    internal Button SubscriptionActivateButton;
-    internal TextBlock PolicyStatusText;
-    internal Button PolicyToggleButton;
-    internal Button DevicesToggleButton;
-    internal StackPanel DevicesDetails;
-    internal TextBlock DevicePlanText;
-    internal TextBlock DeviceLimitText;
-    internal StackPanel DeviceInventoryList;
-    internal TextBlock DeviceInventoryFeedback;
-    internal Button RefreshDeviceInfoButton;
-    internal TextBlock DeviceRefreshFeedback;
-    internal Button DevicesActivateButton;
-    internal Button AutoConnectToggleButton;
-    internal StackPanel DnsDetails;
-    internal TextBox DnsPreferenceInput;
-    internal MenuItem DnsSaveMenuItem;
-    internal Button DnsToggleButton;
-    internal TextBlock DnsRuntimeStatus;
-    internal TextBlock DnsSaveFeedback;
-    internal TextBlock BuildInfoLabel;
-    internal Button ExternalLinkButton;
-    internal System.Windows.Shapes.Ellipse ServiceStatusDot;
-    internal TextBlock ServiceStatusText;
-    internal Grid ActivationView;
-    internal Grid ActivationLeftPane;
-    internal PasswordBox ActivationCodeBox;
-    internal TextBlock ActivationPlaceholder;
-    internal StackPanel ActivationCellsPanel;
-    internal Button ActivationSecondaryButton;
-    internal Button SubmitActivationButton;
-    internal TextBlock ActivationFeedback;
-    internal Button ActivationBackButton;
-    internal Grid ActivationCommitView;
-    internal ProgressBar CommitProgress;
-    internal TextBlock CommitProgressMessage;
-    internal TextBlock CommitError;
-    internal Button CommitRetryButton;
-    internal Button CommitBackButton;
-    internal ScrollViewer ActivationDisclosureView;
-    internal ScrollViewer DisclosurePolicyScroll;
-    internal Button DisclosureLinkButton;
-    internal Button DisclosureContinueButton;
-    internal Button DisclosureSecondaryButton;
-    internal TextBlock DisclosureError;
-    internal ScrollViewer RegionSetupView;
-    internal TextBlock RegionSetupIntro;
-    internal Border OnboardingInternationalCard;
-    internal RadioButton InternationalRegionOption;
-    internal Border OnboardingRussiaCard;
-    internal RadioButton RussiaRegionOption;
-    internal Button RegionContinueButton;
-    internal Button RegionSettingsBackButton;
-    internal TextBlock RegionSetupFeedback;
-    internal Border TabNavigation;
-    internal Button HomeTabButton;
-    internal TextBlock HomeTabLabel;
-    internal Button AdvancedTabButton;
-    internal TextBlock AdvancedTabLabel;
-    internal Border RegionPickerView;
-    internal Button RegionPickerCloseButton;
-    internal ItemsControl RegionPageItems;
-    internal Grid UpdateRequiredView;
-    internal Button UpdateCloseButton;
-    internal Button UpdateDismissButton;
-    internal Grid UpdateOfferContent;
-    internal TextBlock UpdateVersionText;
-    internal TextBlock UpdateHeading;
-    internal TextBlock UpdateDescription;
-    internal TextBlock UpdateRequiredFeedback;
-    internal Button UpdateInstallButton;
-    internal Button UpdateLaterButton;
-    internal Button UpdateExitButton;
-    internal Grid UpdateDownloadContent;
-    internal TextBlock UpdatePercentText;
-    internal ProgressBar UpdateProgress;
-    internal TextBlock UpdateSpeedText;
-    internal TextBlock UpdateEtaText;
-
-    /// <summary>
     /// Subscribes every handler exactly once; calling this again would attach each handler a second
     /// time and make every click run twice.
     /// </summary>
     private void ConnectLayoutEvents()
     {
-        Loaded += OnStartClick;
+        Loaded += OnRegionSetupClickedAsync;
         StateChanged += OnStateChanged;
         Closing += OnClosing;
         PreviewMouseLeftButtonDown += OnTitleBarMouseDown;
@@ -153,21 +44,21 @@ public partial class MainWindow : Window
         TitleCloseButton.Click += OnCloseButtonClick;
         TitleHideButton.Click += OnHideButtonClick;
         RegionSelector.SelectionChanged += OnRegionSelectionChanged;
-        OpenRegionPageButton.Click += OnRegionCardClicked;
-        ConnectButton.Click += OnRegionSetupClickedAsync;
+        OpenRegionPageButton.Click += OpenRegionPage;
+        ConnectButton.Click += OnConnectClicked;
         SubscriptionActivateButton.Click += StartActivation;
         PolicyToggleButton.Click += OpenRegionSettings;
-        DevicesToggleButton.Click += OnUpdateInstallClick;
-        RefreshDeviceInfoButton.Click += OnRegionSelectedAsync;
+        DevicesToggleButton.Click += OnDevicesToggleClicked;
+        RefreshDeviceInfoButton.Click += OnRefreshDeviceInfoClicked;
         DevicesActivateButton.Click += StartActivation;
         AutoConnectToggleButton.Click += OnDnsToggleClicked;
-        DnsSaveMenuItem.Click += OnDnsSaveClickedAsync;
-        DnsToggleButton.Click += OnActivationSubmitClickedAsync;
+        DnsSaveMenuItem.Click += OnDnsPreferenceSaveClicked;
+        DnsToggleButton.Click += OnDnsPreferenceSaveClicked;
         ExternalLinkButton.Click += OpenExternalLink;
         ActivationCodeBox.PasswordChanged += OnSettingsActionClicked;
         ActivationCellsPanel.Loaded += OnActivationCodeChanged;
         ActivationSecondaryButton.Click += OnSettingsRefreshClicked;
-        SubmitActivationButton.Click += OnVpnToggleClickedAsync;
+        SubmitActivationButton.Click += OnSubmitActivationClicked;
         ActivationBackButton.Click += GoBackFromActivation;
         CommitRetryButton.Click += OnConnectClickedAsync;
         CommitBackButton.Click += OnCommitBackClicked;
@@ -186,14 +77,14 @@ public partial class MainWindow : Window
         RegionSettingsBackButton.Click += CancelRegionSettings;
         HomeTabButton.Click += OnHomeClick;
         AdvancedTabButton.Click += OnSettingsClick;
-        RegionPickerCloseButton.Click += OnRegionPickerCloseClicked;
+        RegionPickerCloseButton.Click += CloseRegionPage;
         // One class handler on the ItemsControl receives Click bubbling up from any button inside
         // the generated rows, so region rows need no per-item subscription and rows added later
         // are covered too.
         RegionPageItems.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(OnRegionSelected));
         UpdateCloseButton.Click += OnCloseButtonClick;
         UpdateDismissButton.Click += OnUpdateDismissClick;
-        UpdateInstallButton.Click += OnConnectClicked;
+        UpdateInstallButton.Click += OnUpdateInstallClick;
         UpdateLaterButton.Click += IsAutoConnectEnabled;
         UpdateExitButton.Click += OnDisconnectClick;
     }
@@ -274,7 +165,7 @@ public partial class MainWindow : Window
         PasteActivationCode();
     }
 
-    private void OnBackRequested(object sender, EventArgs e) => UpdateElapsedText();
+    private void OnBackRequested(object sender, EventArgs e) => UpdateConnectionElapsed();
 
     /// <summary>
     /// Matches only when Tag holds a boxed long equal to _connectedNodeId; a null tag or a tag of
@@ -364,7 +255,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void ForceReconnect()
     {
-        UpdateStatusFromNetwork();
+        RefreshPanther();
         _networkGeneration++;
         _nextRecoveryAt = DateTimeOffset.MinValue;
         if (_vpnConnected)
@@ -380,7 +271,7 @@ public partial class MainWindow : Window
         if (!_vpnConnected && !_vpnConnecting && DateTimeOffset.UtcNow - _lastCatalogLoad > TimeSpan.FromSeconds(12))
             await LoadRegionsAsync();
         else
-            await RefreshServiceStatusAsync();
+            await PingApiAsync();
     }
 
     /// <summary>

@@ -4,7 +4,7 @@
  * the window. Tray clicks are passed to the window's dispatcher, and each action checks again
  * whether it is still allowed before it runs. RefreshDnsAsync stops the tunnel and may restart it.
  * ConnectVpnAsync runs a release check that _updatePolicy limits to one at a time through
- * TryBeginCheck and EndCheck. All of these read the shared flags _exitRequested,
+ * TryBeginStart and CompleteStart. All of these read the shared flags _exitRequested,
  * _downloadingUpdate and _updateRequired.
  */
 using System;
@@ -20,6 +20,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using App.Pipes;
 using App.Resources;
+using App.Tunnel;
 using Forms = System.Windows.Forms;
 
 namespace Dornefen.Windows
@@ -75,7 +76,7 @@ namespace Dornefen.Windows
 			{
 				try
 				{
-					await TunnelClient.EnsureServiceAsync(CancellationToken.None);
+					await SocksTunnelClient.VerifyAsync(CancellationToken.None);
 					ReportError(StringTable.StringAt914());
 				}
 				catch (Exception ex)
@@ -211,7 +212,7 @@ namespace Dornefen.Windows
 				// task is awaited.
 				if (Window.TrayUpdateLocked && Window._offeredRelease != null)
 				{
-					Window.LoadRegionCatalogAsync();
+					Window.LoadRegionsAsync();
 					return;
 				}
 				Window.ConnectVpnAsync(true, false);
@@ -246,7 +247,7 @@ namespace Dornefen.Windows
 				// OnUpdateInstallClick runs instead of a device refresh.
 				if (Window.DevicesDetails.Visibility != Visibility.Visible)
 				{
-					Window.OnUpdateInstallClick(Window, new RoutedEventArgs());
+					Window.OnDevicesToggleClicked(Window, new RoutedEventArgs());
 					return;
 				}
 				Window.RefreshDevicesAsync();
@@ -371,7 +372,7 @@ namespace Dornefen.Windows
 						await _updatePolicy.Pending;
 					if (_vpnDesired && _updatePolicy.CanStart && !_exitRequested && !_updateRequired && !_downloadingUpdate)
 					{
-						_vpnStartTask = ApplyPolicyAsync(true);
+						_vpnStartTask = StartVpnAsync(true);
 						await _vpnStartTask;
 					}
 				}
@@ -410,7 +411,7 @@ namespace Dornefen.Windows
 				return;
 			// Only one check runs at a time. A non-silent caller that finds one already running
 			// sets the notice flag so that check may show its offer, then waits for it.
-			if (!_updatePolicy.TryBeginCheck())
+			if (!_updatePolicy.TryBeginStart())
 			{
 				if (!silent)
 					_allowNormalUpdateNotice = true;
@@ -422,7 +423,7 @@ namespace Dornefen.Windows
 			RefreshView();
 			try
 			{
-				ReleaseChecker.ReleaseInfo release = await ReleaseChecker.CheckAsync(default);
+				UpdateService.UpdateInfo? release = await UpdateService.GetNewerUpdateAsync(default);
 				if (_exitRequested)
 					return;
 				// A null release means no update: the offer is cleared unless an update is
@@ -464,8 +465,8 @@ namespace Dornefen.Windows
 			}
 			finally
 			{
-				// EndCheck always runs so a later TryBeginCheck can succeed.
-				_updatePolicy.EndCheck();
+				// CompleteStart always runs so a later TryBeginStart can succeed.
+				_updatePolicy.CompleteStart();
 				RefreshView();
 			}
 		}

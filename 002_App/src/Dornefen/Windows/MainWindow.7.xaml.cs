@@ -19,6 +19,7 @@ using System.Windows.Controls;
 using App.Faults;
 using App.Pipes;
 using App.Resources;
+using App.Tunnel;
 
 namespace Dornefen.Windows;
 
@@ -52,7 +53,7 @@ public partial class MainWindow
             try
             {
                 ReportError(StringTable.GetString644());
-                await TunnelClient.EnsureServiceAsync(ct);
+                await SocksTunnelClient.VerifyAsync(ct);
                 lastStage = StringTable.GetString645();
                 // The profile must be valid and Expires must lie strictly in the future; an expiry
                 // equal to now counts as expired.
@@ -102,7 +103,7 @@ public partial class MainWindow
                 ReportError($"{StringTable.GetString654()}{serverId.ToString(System.Globalization.CultureInfo.InvariantCulture)}");
                 lastStage = StringTable.GetString655();
                 ReportError($"{StringTable.GetString656()}{serverId.ToString(System.Globalization.CultureInfo.InvariantCulture)}{StringTable.GetString657()}{language}");
-                await MonitorConnectionAsync(ct);
+                await WaitForUpdatePolicyAsync(ct);
                 ServerConnection lease = await CatalogClient
                     .OpenVpnSessionAsync(accessCode, serverId, language, ct);
                 // The lease is stored before later steps can fail, and its SessionId is what the
@@ -110,13 +111,13 @@ public partial class MainWindow
                 _vpnLease = lease;
                 ReportError($"{StringTable.GetString658()}{_vpnLease.ServerId}");
 
-                ConnectionOptions payload =
-                    await ConnectionOptions.DecryptTransportConfigurationAsync(_vpnLease.ImportText, ct);
+                ImportedConfig payload =
+                    await ImportedConfig.ParseAsync(_vpnLease.ImportText, ct);
                 // The gate is built from the decrypted payload and validated before anything
                 // starts. The same payload and gate go to XrayRunner, and that XrayRunner instance
                 // is passed into TunnelClient, so the transport must be started first.
-                _deviceGate = new DeviceGate(payload);
-                _deviceGate.Validate();
+                _deviceGate = new TunnelRelay(payload);
+                _deviceGate.Start();
                 ReportError(StringTable.GetString659());
                 lastStage = StringTable.GetString660();
                 ReportError(StringTable.GetString661());
@@ -127,8 +128,8 @@ public partial class MainWindow
 
                 lastStage = StringTable.GetString614();
                 ReportError(StringTable.GetString663());
-                await MonitorConnectionAsync(ct);
-                _tunEngine = new TunnelClient();
+                await WaitForUpdatePolicyAsync(ct);
+                _tunEngine = new SocksTunnelClient();
                 // DNS status is reset on every attempt: _verifiedDns is set only after the probe
                 // succeeds, and _dnsProbeFailed only when the probe throws without cancellation.
                 _verifiedDns = null;
@@ -157,7 +158,7 @@ public partial class MainWindow
                 ReportError(StringTable.GetString666());
                 lastStage = StringTable.GetString667();
                 await ExecuteCommandAsync(_deviceGate, _tunEngine, ct);
-                await MonitorConnectionAsync(ct);
+                await WaitForUpdatePolicyAsync(ct);
                 // From here on the finally block no longer runs RecoverConnectionAsync.
                 _vpnConnected = true;
                 _vpnHealthClient?.Dispose();
@@ -177,7 +178,7 @@ public partial class MainWindow
                 // seconds after connecting.
                 _nextHealthAt = DateTimeOffset.UtcNow.AddSeconds(5);
                 _connectedNodeId = payload.NodeId;
-                UpdateFlagIcon();
+                UpdateServerFlag();
                 // The heartbeat has its own token source, separate from the start token that
                 // finally disposes, so it outlives this method; its task is stored rather than
                 // awaited.
@@ -309,7 +310,7 @@ public partial class MainWindow
             File.Delete(DnsActiveFile);
             UpdateDnsView();
             DnsSaveFeedback.Visibility = Visibility.Collapsed;
-            await CheckForUpdatesAsync();
+            await RefreshDnsAsync();
         }
         catch (Exception exception)
             when (exception is IOException or UnauthorizedAccessException)

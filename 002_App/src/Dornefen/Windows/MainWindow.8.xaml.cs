@@ -20,6 +20,7 @@ using System.Windows.Controls;
 using App.Faults;
 using App.Pipes;
 using App.Resources;
+using App.Tunnel;
 
 namespace Dornefen.Windows;
 
@@ -58,13 +59,13 @@ public partial class MainWindow : Window
                     using CancellationTokenSource timeoutSource = new CancellationTokenSource(TimeSpan.FromSeconds(9.0));
                     // Each attempt rereads the stored key and gets its own 9-second timeout, so
                     // the second attempt starts with a full time budget.
-                    string text = ActivationStore.A();
+                    string text = ActivationStore.Load();
                     if (string.IsNullOrWhiteSpace(text))
                     {
                         ShowRegionPlaceholder(StringTable.GetString706());
                         return;
                     }
-                    using JsonDocument jsonDocument = await CatalogClient.A(text, timeoutSource.Token);
+                    using JsonDocument jsonDocument = await CatalogClient.ValidateAsync(text, timeoutSource.Token);
                     // A non-array root becomes a JsonException, which reaches the general catch
                     // and is therefore retried once.
                     if (jsonDocument.RootElement.ValueKind != JsonValueKind.Array)
@@ -96,8 +97,8 @@ public partial class MainWindow : Window
                         {
                             // When the resolver returns null, the item gets the same cached id
                             // that the second selection fallback compares against.
-                            string regionId = RegionResolver.A(current, text2) ?? StringTable.CachedString1();
-                            RegionDisplay regionDisplay = CreateRegionDisplay(text2, regionId);
+                            string regionId = ServerNameResolver.DisplayCountry(current, text2) ?? StringTable.CachedString1();
+                            RegionDisplay regionDisplay = DisplayForRegion(text2, regionId);
                             list.Add(new ComboBoxItem
                             {
                                 Content = regionDisplay.City,
@@ -218,7 +219,7 @@ public partial class MainWindow : Window
             return;
         }
         // Both tasks start here, so they run during the 850 ms delay below.
-        Task allTasks = Task.WhenAll(LoadRegionsAsync(), ConnectAsync());
+        Task allTasks = Task.WhenAll(LoadRegionsAsync(), LoadSubscriptionAsync());
         if (IsWindowsLogonStartup)
         {
             WriteStartupStatus(StringTable.GetString715());
@@ -233,7 +234,7 @@ public partial class MainWindow : Window
         string storedKey;
         try
         {
-            storedKey = ActivationStore.A();
+            storedKey = ActivationStore.Load();
         }
         catch (IOException)
         {
@@ -344,7 +345,7 @@ public partial class MainWindow : Window
             {
                 return;
             }
-            PlanStatus result3 = await ActivationService.a(activationCode);
+            PlanStatus result3 = await ActivationClient.CheckLicenseAsync(activationCode);
             // The error text is shown either way. Only an error that passes IsVpnRelatedName
             // allows another try, and after the second one the loop simply ends.
             if (!result3.IsValid)
@@ -405,7 +406,7 @@ public partial class MainWindow : Window
                 PlanStatus profile = _profile;
                 if (profile?.IsValid != true && IsVpnRelatedName(SubscriptionExpiry.Text))
                 {
-                    await ConnectAsync();
+                    await LoadSubscriptionAsync();
                     profile = _profile;
                     if (profile?.IsValid == true && IsDisclosureAccepted() && ReadSavedRegion() != null && !_activationPending)
                     {
@@ -444,7 +445,7 @@ public partial class MainWindow : Window
                 }
                 // The start task is kept in _vpnStartTask before awaiting, so the running start is
                 // visible outside this method.
-                _vpnStartTask = ApplyPolicyAsync(true);
+                _vpnStartTask = StartVpnAsync(true);
                 await _vpnStartTask;
                 if (_vpnConnected)
                 {

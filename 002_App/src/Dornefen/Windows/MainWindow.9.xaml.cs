@@ -14,6 +14,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using App.Pipes;
 using App.Resources;
+using App.Tunnel;
 
 namespace Dornefen.Windows;
 
@@ -34,13 +35,13 @@ public partial class MainWindow
         DeviceRefreshFeedback.Text = StringTable.GetString723();
         try
         {
-            var accessCode = ActivationStore.A();
+            var accessCode = ActivationStore.Load();
             if (string.IsNullOrWhiteSpace(accessCode))
                 throw new InvalidOperationException();
-            PlanStatus state = await ActivationService.a(accessCode);
+            PlanStatus state = await ActivationClient.CheckLicenseAsync(accessCode);
             // If the stored code changed while the request ran, the result belongs to another
             // activation and is dropped; finally still clears the flag and resets the button.
-            if (ActivationStore.A() != accessCode) return;
+            if (ActivationStore.Load() != accessCode) return;
             if (!state.IsValid)
             {
                 // The clone lets the shown inventory be cleared without touching _profile, which
@@ -84,9 +85,9 @@ public partial class MainWindow
     {
         try
         {
-            var accessCode = ActivationStore.A();
+            var accessCode = ActivationStore.Load();
             if (string.IsNullOrWhiteSpace(accessCode)) return;
-            PlanStatus record = await ActivationService.a(accessCode);
+            PlanStatus record = await ActivationClient.CheckLicenseAsync(accessCode);
             if (record.IsValid)
             {
                 _profile = record;
@@ -140,7 +141,7 @@ public partial class MainWindow
             // The 7-second token bounds the session close; a timeout or any other failure is
             // swallowed because local state is already cleared.
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(7));
-            await CatalogClient.a(accessCode, lease.SessionId, timeout.Token);
+            await CatalogClient.CloseVpnSessionAsync(accessCode, lease.SessionId, timeout.Token);
         }
         catch (Exception)
         {
@@ -154,7 +155,7 @@ public partial class MainWindow
         // When an active DNS file exists, the other save path handles the click instead.
         if (HasActiveDnsFile())
         {
-            OnDnsSaveClickedAsync(sender, e);
+            SaveDnsSettingsClick(sender, e);
             return;
         }
 
@@ -177,7 +178,7 @@ public partial class MainWindow
             UpdateDnsView();
             DnsSaveFeedback.Visibility = Visibility.Collapsed;
             // The update check runs only after both files are written and the view refreshed.
-            await CheckForUpdatesAsync();
+            await RefreshDnsAsync();
         }
         catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
         {
@@ -198,7 +199,7 @@ public partial class MainWindow
         await SubmitActivationAsync();
     }
 
-    private async Task SubmitActivationAsync()
+    private async Task RunCommitAsync()
     {
         if (_activationPending || _commitBusy) return;
         // The code is trimmed and uppercased before formatting, and its formatted length must be
@@ -218,7 +219,7 @@ public partial class MainWindow
         ActivationFeedback.Foreground = Muted;
         try
         {
-            var validationResult = await ActivationService.b(typedCode);
+            var validationResult = await ActivationClient.ValidateAsync(typedCode);
             if (!validationResult.IsValid)
             {
                 ActivationFeedback.Text = validationResult.Error;
@@ -267,7 +268,7 @@ public partial class MainWindow
             _vpnConnected = false;
             _verifiedDns = null;
             _connectedNodeId = 0;
-            UpdateFlagIcon();
+            UpdateServerFlag();
             await RecoverConnectionAsync();
         }
         finally
@@ -326,7 +327,7 @@ public partial class MainWindow
                 return;
             // The task is stored so it can be awaited after finally has cleared the pending flag
             // and redrawn the view.
-            _vpnStartTask = ApplyPolicyAsync(false);
+            _vpnStartTask = StartVpnAsync(false);
         }
         finally
         {

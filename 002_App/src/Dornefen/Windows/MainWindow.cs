@@ -8,6 +8,7 @@
  */
 using App.Pipes;
 using App.Resources;
+using App.Tunnel;
 using System;
 using System.IO;
 using System.Threading.Tasks;
@@ -18,7 +19,7 @@ namespace Dornefen.Windows;
 
 public partial class MainWindow : Window
 {
-    private async void OnRegionSelected(object sender, RoutedEventArgs e)
+    private async void OnConnectClickedAsync(object sender, RoutedEventArgs e)
     {
         await ProcessActivationAsync();
     }
@@ -42,7 +43,7 @@ public partial class MainWindow : Window
         {
             await Task.Yield();
             CommitProgressMessage.Text = StringTable.GetString632();
-            var bind = await ActivationService.ActivateAsync(code);
+            var bind = await ActivationClient.ActivateAsync(code);
             if (!bind.IsValid)
             {
                 ShowCommitError(bind.Error!);
@@ -50,7 +51,7 @@ public partial class MainWindow : Window
             }
 
             CommitProgressMessage.Text = StringTable.GetString633();
-            var fetch = await ActivationService.GetProfileAsync(code);
+            var fetch = await ActivationClient.CheckLicenseAsync(code);
             if (!fetch.IsValid)
             {
                 ShowCommitError(StringTable.GetString634() + fetch.Error);
@@ -181,12 +182,12 @@ public partial class MainWindow : Window
             return;
         }
 
-        _vpnStartTask = ApplyPolicyAsync(true);
+        _vpnStartTask = StartVpnAsync(true);
         await _vpnStartTask;
     }
 
-    private async void OnRegionSetupClickedAsync(object sender, RoutedEventArgs e)
+    private void OnRegionSetupClickedAsync(object sender, RoutedEventArgs e)
     {
-        await RunStartupAsync();
+        RunStartupAsync();
     }
 }

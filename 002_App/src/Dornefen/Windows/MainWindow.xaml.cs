@@ -32,6 +32,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using App.Pipes;
 using App.Resources;
+using App.Tunnel;
 using Binding = System.Windows.Data.Binding;
 using Brushes = System.Windows.Media.Brushes;
 using CharacterCasing = System.Windows.Controls.CharacterCasing;
@@ -83,7 +84,7 @@ public partial class MainWindow : Window
     private bool _dnsProbeFailed;
     private long _connectedNodeId;
     private string? _pantherState;
-    private ReleaseChecker.ReleaseInfo? _offeredRelease;
+    private UpdateService.UpdateInfo? _offeredRelease;
     private bool _downloadingUpdate;
     private bool _allowNormalUpdateNotice;
     private CancellationTokenSource? _vpnStartCancel;
@@ -91,8 +92,8 @@ public partial class MainWindow : Window
     private HttpClient? _vpnHealthClient;
     private Task? _vpnStartTask;
     private Task? _vpnHeartbeat;
-    private DeviceGate? _deviceGate;
-    private TunnelClient? _tunEngine;
+    private TunnelRelay? _deviceGate;
+    private SocksTunnelClient? _tunEngine;
     private XrayRunner? _xrayTransport;
     private ServerConnection? _vpnLease;
     private string? _vpnAccessCode;
