@@ -29,7 +29,7 @@ internal static class Logger
       // Share links and the value after --password or -p, quoted or not, are masked before
       // anything reaches disk.
       var safe = Regex.Replace(message, @"vless://[^\s]+", "vless://[redacted]", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-      safe = Regex.Replace(safe, @"(?i)\b(?:--password|-p)(\s+)(?:""(?:[^""]+)""|'(?:[^']+)'|\S+)", "--password$1[redacted]", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+      safe = Regex.Replace(safe, @"(?i)(?<!\S)(?:--password|-p)(\s+)(?:""(?:[^""]+)""|'(?:[^']+)'|\S+)", "--password$1[redacted]", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
       safe = safe.Replace('\r', ' ').Replace('\n', ' ');
 
       // A 500-character message becomes its first 380 characters plus an ellipsis, and because
