@@ -3,9 +3,9 @@
  * hidden password box, ActivationCodeBox, holds the real code. RefreshActivationCells mirrors it
  * into rows of one-character cells, and the key and text handlers rebuild the whole string and
  * write it back through SetActivationCode. That write raises the change event, which redraws the
- * cells, and then focus moves to the caret cell. After the code is entered, a disclosure file
- * written on acceptance decides whether the user sees the disclosure page or goes straight to the
- * commit page, which switches between a progress view and an error view.
+ * cells, and then focus moves to the caret cell. After the code is entered, the commit page
+ * switches between a progress view and an error view, and a disclosure file written on acceptance
+ * decides whether the user sees the disclosure page or goes straight to region setup.
  */
 using Microsoft.Win32;
 using System.Buffers.Binary;
@@ -378,7 +378,7 @@ public partial class MainWindow : Window
     {
         // The disclosure page is skipped once accepted, and its error text is cleared only when
         // that page is shown.
-        if (IsDisclosureAccepted()) ShowPage(ActivationStep.Commit);
+        if (IsDisclosureAccepted()) ShowPage(ActivationStep.RegionSetup);
         else
         {
             DisclosureError.Text = StringTable.CachedString1();
@@ -451,7 +451,7 @@ public partial class MainWindow : Window
             Directory.CreateDirectory(Path.GetDirectoryName(DisclosurePath)!);
             File.WriteAllText(DisclosurePath, StringTable.CachedString217());
             DisclosureError.Text = StringTable.CachedString1();
-            ShowPage(ActivationStep.Commit);
+            ShowPage(ActivationStep.RegionSetup);
         }
         catch (IOException) { DisclosureError.Text = StringTable.CachedString224(); }
         catch (UnauthorizedAccessException) { DisclosureError.Text = StringTable.CachedString225(); }
