@@ -1,26 +1,13 @@
 namespace App.Resources;
 
 /// <summary>
-/// Texts of the TunnelControl host, EndpointValidator and TunnelLauncher. The pipe name, the
-/// action words and the JSON keys are the ones the app's SocksTunnelClient sends and reads.
+/// Texts of the TunnelControl host and TunnelLauncher; the endpoint words of EndpointValidator are
+/// in StringTable.Endpoint.cs. The pipe name, the action words and the JSON keys are the ones the
+/// app's SocksTunnelClient sends and reads.
 /// </summary>
-internal static class StringTable
+internal static partial class StringTable
 {
     internal static string GetString0() => "";
-    internal static string GetString1() => "dns";
-    internal static string GetString2() => "https://";
-    internal static string GetString3() => "https";
-    internal static string GetString4() => "tls://";
-    internal static string GetString5() => "tls";
-    internal static string GetString6() => "1.1.1.1";
-    internal static string GetString7() => "1.0.0.1";
-    internal static string GetString8() => "8.8.8.8";
-    internal static string GetString9() => "8.8.4.4";
-    internal static string GetString10() => "9.9.9.9";
-    internal static string GetString11() => "149.112.112.112";
-    internal static string GetString12() => "cloudflare-dns.com";
-    internal static string GetString13() => "dns.google";
-    internal static string GetString14() => "dns.quad9.net";
     internal static string GetString15() => "--console";
     internal static string GetString16() => "DornefenTunnel is listening in console mode.";
     internal static string GetString17() => "DornefenTunnel";

@@ -1,26 +1,12 @@
 namespace App.Resources;
 
 /// <summary>
-/// Texts of the App.Pipes classes and of the WPF program (StringTable.Window.cs). GetString0 to
-/// GetString14 are the endpoint words that EndpointValidator reads here as in the tunnel service.
+/// Texts of the App.Pipes classes and of the WPF program (StringTable.Window.cs); the endpoint
+/// words come with EndpointValidator from the tunnel service.
 /// </summary>
 internal static partial class StringTable
 {
     internal static string GetString0() => "";
-    internal static string GetString1() => "dns";
-    internal static string GetString2() => "https://";
-    internal static string GetString3() => "https";
-    internal static string GetString4() => "tls://";
-    internal static string GetString5() => "tls";
-    internal static string GetString6() => "1.1.1.1";
-    internal static string GetString7() => "1.0.0.1";
-    internal static string GetString8() => "8.8.8.8";
-    internal static string GetString9() => "8.8.4.4";
-    internal static string GetString10() => "9.9.9.9";
-    internal static string GetString11() => "149.112.112.112";
-    internal static string GetString12() => "cloudflare-dns.com";
-    internal static string GetString13() => "dns.google";
-    internal static string GetString14() => "dns.quad9.net";
 
     internal static string CachedString1() => "";
     internal static string CachedString200() => "usedDevices";
