@@ -1,4 +1,7 @@
 using System.Net;
+using System.Reflection;
+using System.Text.Json.Nodes;
+using App.Pipes;
 using App.Tunnel;
 using Text = Text2.LocalizedText;
 
@@ -24,6 +27,20 @@ public class ImportedConfigTests
         Assert.Equal(("www.example.com", PublicKey, "0123abcd", "xtls-rprx-vision"), (config.RealitySni, config.RealityPublicKey, config.RealityShortId, config.VlessFlow));
         Assert.Equal("203.0.113.10/32", config.GatewayRouteExclusion);
         Assert.Equal("2001:db8::1/128", (config with { GatewayAddress = IPAddress.Parse("2001:db8::1") }).GatewayRouteExclusion);
+    }
+
+    [Fact]
+    public async Task XrayRunnerPointsXrayAtTheRelayWithTheLinksValues()
+    {
+        ImportedConfig config = await ImportedConfig.ParseAsync(Link, CancellationToken.None);
+        MethodInfo build = typeof(XrayRunner).GetMethod("BuildConfig", BindingFlags.NonPublic | BindingFlags.Static)!;
+        JsonNode xray = JsonNode.Parse((string)build.Invoke(null, [config, 41000, "USER", "PASS"])!)!;
+        JsonNode inbound = xray["inbounds"]![0]!;
+        Assert.Equal(("127.0.0.1", 41000, "USER", "PASS"), ((string)inbound["listen"]!, (int)inbound["port"]!, (string)inbound["settings"]!["accounts"]![0]!["user"]!, (string)inbound["settings"]!["accounts"]![0]!["pass"]!));
+        JsonNode vnext = xray["outbounds"]![0]!["settings"]!["vnext"]![0]!;
+        Assert.Equal(("127.0.0.1", ImportedConfig.DefaultPort, Uuid, "xtls-rprx-vision"), ((string)vnext["address"]!, (int)vnext["port"]!, (string)vnext["users"]![0]!["id"]!, (string)vnext["users"]![0]!["flow"]!));
+        JsonNode reality = xray["outbounds"]![0]!["streamSettings"]!["realitySettings"]!;
+        Assert.Equal(("www.example.com", "chrome", PublicKey, "0123abcd"), ((string)reality["serverName"]!, (string)reality["fingerprint"]!, (string)reality["publicKey"]!, (string)reality["shortId"]!));
     }
 
     public static TheoryData<string, string> Rejections => new()
