@@ -2,8 +2,8 @@
  * Starts the VPN in a fixed order of stages and lets the user clear the saved custom DNS setting.
  * StartVpnAsync first checks a guard built from flags shared with the rest of the window. It then
  * checks the tunnel service, the subscription profile, the selected region and the stored access
- * code, and validates the server with the catalog. After that it opens a session, builds a
- * DeviceGate from the decrypted transport settings, and starts XrayRunner and then TunnelClient on
+ * code, and validates the server with the catalog. After that it opens a session, starts the
+ * TunnelRelay for the parsed import link, and starts XrayRunner and then SocksTunnelClient on
  * top of it, followed by health checks and a heartbeat. lastStage tracks progress so every failure
  * is logged with the stage it reached, and the finally block runs recovery whenever _vpnConnected
  * was never set. SaveDnsSettingsClick deletes the active DNS file and refreshes the DNS view.
@@ -113,9 +113,9 @@ public partial class MainWindow
 
                 ImportedConfig payload =
                     await ImportedConfig.ParseAsync(_vpnLease.ImportText, ct);
-                // The gate is built from the decrypted payload and validated before anything
-                // starts. The same payload and gate go to XrayRunner, and that XrayRunner instance
-                // is passed into TunnelClient, so the transport must be started first.
+                // The relay is built from the parsed link and listens before anything else
+                // starts. The same payload and relay go to XrayRunner, and that XrayRunner instance
+                // is passed into SocksTunnelClient, so the transport must be started first.
                 _deviceGate = new TunnelRelay(payload);
                 _deviceGate.Start();
                 ReportError(StringTable.GetString659());

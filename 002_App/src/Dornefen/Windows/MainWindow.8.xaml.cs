@@ -1,8 +1,8 @@
 /*
  * Fills the region selector from a catalog response, runs the startup sequence that decides which
  * setup page to show, re-checks an activation code a limited number of times, and performs one
- * guarded reconnection pass. RunStartupAsync starts LoadRegionsAsync and the parameterless
- * ConnectAsync together, then picks the activation, disclosure, region setup or home page from the
+ * guarded reconnection pass. RunStartupAsync starts LoadRegionsAsync and LoadSubscriptionAsync
+ * together, then picks the activation, disclosure, region setup or home page from the
  * stored key and _profile. CheckForUpdatesAsync2 may call LoadRegionsAsync again when no server is
  * active or the last load is older than 12 seconds. The _loadingRegions and _recoveryBusy flags
  * keep overlapping runs out, while _profile, _vpnConnected and _nextRecoveryAt carry state between
