@@ -37,9 +37,8 @@ internal sealed class TunnelLauncher(TunnelProfile profile, int ownerProcessId)
         if (!IPNetwork.TryParse(profile.GatewayRouteExclusion, out IPNetwork exclusion))
             throw new InvalidDataException(StringTable.GetString37());
         string? dnsServer = profile.DnsServer;
-        // The DNS server may carry one of the endpoint schemes; its address must be an IP address.
-        int schemeEnd = dnsServer?.IndexOf("://", StringComparison.Ordinal) ?? -1;
-        if (dnsServer is not null && !IPAddress.TryParse(schemeEnd < 0 ? dnsServer : dnsServer[(schemeEnd + 3)..], out _))
+        // The DNS server must pass the same check as the app's DNS preference box.
+        if (dnsServer is not null && !TunnelControl.EndpointValidator.TryParseEndpoint(dnsServer, out _, out _, out _, out _))
             throw new InvalidDataException(StringTable.GetString37());
         try { owner = Process.GetProcessById(ownerProcessId); }
         catch (ArgumentException) { throw new InvalidOperationException(StringTable.GetString36()); }
