@@ -66,6 +66,7 @@ internal static class ServiceHost
         if (args.Length == 1 && args[0] == StringTable.GetString08())
         {
             Console.WriteLine(StringTable.GetString09());
+            expectedSid = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, StringTable.GetString11())).Trim();
             RunPipeAsync().GetAwaiter().GetResult();
             return 0;
         }

@@ -99,7 +99,7 @@ namespace TunnelControl
         private static TunnelLauncher currentLauncher;
 
         /// <summary>
-        /// Replaced in ServiceMain by the SID read from disk; every pipe client's SID must equal
+        /// Replaced in ServiceMain and in the console mode by the SID read from disk; every pipe client's SID must equal
         /// this exact string.
         /// </summary>
         private static string allowedUserSid = StringTable.GetString0();
@@ -115,6 +115,7 @@ namespace TunnelControl
             if (args.Length == 1 && args[0] == StringTable.GetString15())
             {
                 System.Console.WriteLine(StringTable.GetString16());
+                allowedUserSid = System.IO.File.ReadAllText(path: System.IO.Path.Combine(path1: System.AppContext.BaseDirectory, path2: StringTable.GetString18())).Trim();
                 ListenAsync().GetAwaiter().GetResult();
                 return 0;
             }

@@ -144,7 +144,8 @@ internal static class LocalizedText
     internal static string Fm() => "Код активации должен содержать от 7 до 32 символов.";
     internal static string FO() => "Сервер лицензий прислал неверный ответ.";
     internal static string Fp() => "Код активации недействителен или срок его действия истёк.";
-    internal static string Fk() => "Сервер лицензий недоступен. Проверьте подключение к интернету.";
+    // Fk and FL name the network or VPN: the window checks the licence again only after a text that does.
+    internal static string Fk() => "Сервер лицензий недоступен. Проверьте сеть или VPN.";
     internal static string FQ() => "Сервер лицензий не ответил вовремя.";
     internal static string Fq() => "Ответ сервера лицензий не удалось прочитать.";
     internal static string FR() => "Не удалось подписать запрос ключом устройства.";
@@ -153,7 +154,7 @@ internal static class LocalizedText
     internal static string FH() => "Доступ по этой лицензии не предоставлен.";
     internal static string Fj() => "Сервер лицензий прислал неполные данные подписки.";
     internal static string FK() => "Срок действия подписки истёк.";
-    internal static string FL() => "Сервер лицензий не ответил вовремя.";
+    internal static string FL() => "Сервер лицензий не ответил вовремя. Проверьте сеть или VPN.";
     internal static string Fl() => "Ответ сервера лицензий не удалось прочитать.";
     internal static string FM() => "Не удалось подписать запрос ключом устройства.";
 

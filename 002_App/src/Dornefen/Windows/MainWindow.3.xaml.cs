@@ -79,12 +79,13 @@ ConnectLayoutEvents();
 BuildInfoLabel.Text=StringTable.CachedString314();
 }
 /// <summary>
-/// Only a button whose Tag is a long server id is handled. The id is applied only when an enabled
+/// Only a button whose Tag is a long server id is handled: the clicked row's button is the event's
+/// original source, and the sender when the tray hands in a button without one. The id is applied only when an enabled
 /// combo item carries the same id. Otherwise the region page is rebuilt and the picker stays open.
 /// A failed save is logged and the picker still closes.
 /// </summary>
 void OnRegionSelected(object sender,RoutedEventArgs e){
-if(sender is not Button{Tag:long preferred})return;
+if((e.OriginalSource??sender) is not Button{Tag:long preferred})return;
 if(!RegionSelector.IsEnabled)return;
 var item=RegionSelector.Items.OfType<ComboBoxItem>().FirstOrDefault(candidate=>candidate.IsEnabled&&candidate.Tag is long id&&id==preferred);
 if(item is null) {RebuildRegionPage();return;}
