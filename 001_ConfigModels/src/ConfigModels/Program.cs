@@ -148,7 +148,11 @@ internal static class ServiceHost
     {
         string? account = null;
         // The service impersonates the caller to read its SID.
-        stream.RunAsClient(() => account = WindowsIdentity.GetCurrent().User?.Value);
+        stream.RunAsClient(() =>
+        {
+            using WindowsIdentity identity = WindowsIdentity.GetCurrent();
+            account = identity.User?.Value;
+        });
         // The client must match the configured SID, and its process must run the expected
         // executable.
         if (account != expectedSid || GetNamedPipeClientProcessId(stream.SafePipeHandle.DangerousGetHandle(), out uint pid) is false || IsExpectedClient(checked((int)pid)) is false)

@@ -235,7 +235,11 @@ namespace TunnelControl
             string userSid = null;
             // Impersonates the pipe client just long enough to read its token's user SID; a
             // missing SID stays null and fails the comparison.
-            pipe.RunAsClient(() => userSid = System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value);
+            pipe.RunAsClient(() =>
+            {
+                using System.Security.Principal.WindowsIdentity identity = System.Security.Principal.WindowsIdentity.GetCurrent();
+                userSid = identity.User?.Value;
+            });
             if (userSid != allowedUserSid)
             {
                 return;
@@ -355,10 +359,10 @@ namespace TunnelControl
                     }
                     catch
                     {
-                        // If the reply to a start cannot be delivered, the tunnel is stopped and
-                        // the event logged, so no tunnel keeps running without its requester
-                        // knowing. The rethrow then ends the client in ListenAsync.
-                        if (action == StringTable.GetString54())
+                        // If the reply to a successful start cannot be delivered, the tunnel is
+                        // stopped and the event logged, so no tunnel keeps running without its
+                        // requester knowing. The rethrow then ends the client in ListenAsync.
+                        if (action == StringTable.GetString54() && rep.Ok)
                         {
                             lock (sync)
                             {
