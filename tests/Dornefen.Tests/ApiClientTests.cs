@@ -25,9 +25,11 @@ public class ApiClientTests
     public async Task ReadsTheCatalogAndOpensASessionForTheChosenServer()
     {
         string? authorization = null;
+        List<string?> deviceIds = [];
         using LocalHttpServer server = new(request =>
         {
             authorization = request.Headers["Authorization"];
+            deviceIds.Add(request.Headers["X-Device-Id"]);
             return request.Url!.AbsolutePath == "/v1/servers"
                 ? (200, """[{"id":7,"authorized":true,"payment_state":"active","name":"Tokyo, Japan"}]""")
                 : (200, """{"server_id":7,"server_name":"Tokyo","import":"vless://link","session_id":"s-1"}""");
@@ -38,6 +40,8 @@ public class ApiClientTests
         Assert.Equal("Bearer A-BCD-EF-GH-IJ-K", authorization);
         Assert.Equal(new ServerConnection(7, "Tokyo", "vless://link", "s-1"), await CatalogClient.OpenVpnSessionAsync("A-BCD-EF-GH-IJ-K", 7, "russia", CancellationToken.None));
         await Assert.ThrowsAsync<ClientException>(() => CatalogClient.OpenVpnSessionAsync("A-BCD-EF-GH-IJ-K", 8, "russia", CancellationToken.None));
+        // The stored device identifier is read back, so every request names the same device.
+        Assert.Single(deviceIds.Distinct());
     }
 
     [Theory]

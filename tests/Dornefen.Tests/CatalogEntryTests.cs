@@ -50,7 +50,7 @@ public class CatalogEntryTests
     [InlineData("""{"region":"United States"}""", "", "US")]
     [InlineData("""{}""", "Tokyo / jp", "JP")]
     [InlineData("""{}""", "波兰", "PL")]
-    [InlineData("""{"country":"Atlantis"}""", "Oslo, no", "no")]
+    [InlineData("""{"country":"Atlantis"}""", "Oslo, no", "NO")]
     public void ResolvesTheCountryOfAnEntry(string entry, string descriptor, string code) =>
         Assert.Equal(code, ServerNameResolver.DisplayCountry(Json(entry), descriptor));
 

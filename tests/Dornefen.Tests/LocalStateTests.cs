@@ -51,6 +51,11 @@ public class LocalStateTests : IDisposable
         Assert.True(gate.StorageError);
         Assert.True(gate.Required);
         Assert.True(VersionGate.IsBlocked(gate.Required, gate.StorageError, false));
+
+        // A minimum the build meets replaces the unreadable file and unblocks starting.
+        gate.Upgrade(90);
+        Assert.False(gate.Required);
+        Assert.Equal("90", File.ReadAllText(path));
     }
 
     [Fact]

@@ -24,7 +24,7 @@ internal static class DeviceIdentity
             if (File.Exists(DeviceIdPath))
             {
                 var existing = File.ReadAllText(DeviceIdPath, Encoding.UTF8).Trim();
-                if (existing.StartsWith("sha256:", StringComparison.Ordinal) && existing.Length == 68) return existing;
+                if (existing.StartsWith("sha256:", StringComparison.Ordinal) && existing.Length == 71) return existing;
             }
             // The identifier is the lowercase hex SHA-256 of a fixed prefix plus a new GUID, so it
             // carries no hardware data.

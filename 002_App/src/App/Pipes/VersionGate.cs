@@ -20,6 +20,7 @@ internal sealed class VersionGate
   private readonly int _supported;
   private TaskCompletionSource? _pending;
   private bool _started;
+  private bool _loadFailed;
 
   internal int Minimum { get; private set; }
 
@@ -55,6 +56,7 @@ internal sealed class VersionGate
     {
       Minimum = supported + 1;
       StorageError = true;
+      _loadFailed = true;
     }
   }
 
@@ -82,13 +84,14 @@ internal sealed class VersionGate
   internal void Upgrade(int version)
   {
     // The rewrite is skipped only when the value would not grow and the last storage attempt
-    // succeeded, so after a storage error the same value is written again.
+    // succeeded, so after a storage error the same value is written again. The stand-in minimum
+    // of a file that could not be loaded is not a stored value and is replaced by version.
     if (version <= Minimum && !StorageError)
     {
       return;
     }
 
-    Minimum = Math.Max(Minimum, version);
+    Minimum = Math.Max(_loadFailed ? 0 : Minimum, version);
     string temporaryPath = _path + StringTable.GetString519();
 
     try
@@ -102,10 +105,12 @@ internal sealed class VersionGate
 
       File.Move(temporaryPath, _path, overwrite: true);
       StorageError = false;
+      _loadFailed = false;
     }
     catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
     {
       StorageError = true;
+      if (_loadFailed) Minimum = _supported + 1;
     }
   }
 

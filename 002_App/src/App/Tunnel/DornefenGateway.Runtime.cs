@@ -42,6 +42,9 @@ internal sealed class SocksTunnelClient : IAsyncDisposable
         // The stop request on dispose is sent only if the helper reported the tunnel running after
         // start.
         userStop = response.Running;
+        // A polling loop left from an earlier start ends before the new one begins.
+        monitor?.Cancel();
+        monitor?.Dispose();
         monitor = new CancellationTokenSource();
         // Polling runs unawaited; it only clears isRunning and never throws to the caller.
         _ = MonitorAsync(monitor.Token);

@@ -200,10 +200,10 @@ internal sealed class ProxyProcess : IAsyncDisposable
             if (!response.IsSuccessStatusCode || stats.AuthorizedConnections <= connectionsBefore)
                 throw new VpnException(LocalizedText.fu());
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
             // Cancellation still stops the helper and deletes the config, then rethrows so the
-            // caller sees the cancellation.
+            // caller sees the cancellation. A probe timeout is a failed start, handled below.
             await this.DisposeAsync();
             throw;
         }

@@ -31,9 +31,8 @@ internal static class ServerNameResolver
         // becomes "japan".
         var country = value.Trim().Trim('.').ToLowerInvariant();
         if (CountryCodes.TryGetValue(country, out var code)) return code;
-        // An unlisted two-letter a–z value is returned lowercase as it stands, while table matches
-        // come back in uppercase.
-        return country.Length == 2 && country.All(c => c is >= 'a' and <= 'z') ? country : null;
+        // An unlisted two-letter a–z value is returned in uppercase, like the table matches.
+        return country.Length == 2 && country.All(c => c is >= 'a' and <= 'z') ? country.ToUpperInvariant() : null;
     }
 
     /// <summary>

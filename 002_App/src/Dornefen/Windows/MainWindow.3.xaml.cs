@@ -195,10 +195,10 @@ AddMenuItem(StringTable.CachedString268(),DisconnectVpn,()=>!_exitRequested,fals
 AddDisabledLabel(StringTable.CachedString293());
 }
 /// <summary>
-/// True only with no connection, no connect, no stop and no start task running, and with a
-/// download, a required update, or no wish to connect.
+/// True only with no connection, no connect, no stop and no start task running, with no
+/// download and no required update, and with a wish to connect.
 /// </summary>
-bool ShouldRetryConnection()=>!_vpnConnected&&!_vpnConnecting&&!_vpnStopping&&(_vpnStartTask is null||_vpnStartTask.IsCompleted)&&(_downloadingUpdate||_updateRequired||!_vpnDesired);
+bool ShouldRetryConnection()=>!_vpnConnected&&!_vpnConnecting&&!_vpnStopping&&(_vpnStartTask is null||_vpnStartTask.IsCompleted)&&!_downloadingUpdate&&!_updateRequired&&_vpnDesired;
 /// <summary>
 /// Gives false if ShouldRetryConnection fails, if exit is requested, or if either named process
 /// runs. It also gives false if any up interface has a name or description that IsVpnRelatedName

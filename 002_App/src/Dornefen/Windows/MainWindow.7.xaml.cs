@@ -212,8 +212,9 @@ public partial class MainWindow
             }
             catch (ProtocolException)
             {
+                // As in the catalog load, a refused version requires the next one.
                 ReportError(StringTable.GetString687());
-                await StartVpnAsync(silent);
+                await StartVpnAsync(20261054);
             }
             catch (ClientException validation)
             {
