@@ -51,6 +51,7 @@ public partial class MainWindow : Window
         DevicesToggleButton.Click += OnDevicesToggleClicked;
         RefreshDeviceInfoButton.Click += OnRefreshDeviceInfoClicked;
         DevicesActivateButton.Click += StartActivation;
+        // OnDnsToggleClicked toggles the logon shortcut through SetAutoStart and leaves the VPN alone.
         AutoConnectToggleButton.Click += OnDnsToggleClicked;
         DnsSaveMenuItem.Click += OnDnsPreferenceSaveClicked;
         DnsToggleButton.Click += OnDnsPreferenceSaveClicked;
