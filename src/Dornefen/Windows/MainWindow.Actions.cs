@@ -315,7 +315,7 @@ public partial class MainWindow
         try
         {
             SetVpnDesired(true);
-            await ConnectVpnAsync(false, true);
+            await CheckForUpdatesAsync(false, true);
             // The loop reads Pending again on each pass, so it waits until the task current at the
             // check has completed, even if Pending was replaced during an await.
             while (!_updatePolicy.Pending.IsCompleted)

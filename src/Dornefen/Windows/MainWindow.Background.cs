@@ -3,7 +3,7 @@
  * state for combo-item filters, activation-cell handlers and tray menu items, and call back into
  * the window. Tray clicks are passed to the window's dispatcher, and each action checks again
  * whether it is still allowed before it runs. RefreshDnsAsync stops the tunnel and may restart it.
- * ConnectVpnAsync runs a release check that _updatePolicy limits to one at a time through
+ * CheckForUpdatesAsync runs a release check that _updatePolicy limits to one at a time through
  * TryBeginStart and CompleteStart. All of these read the shared flags _exitRequested,
  * _downloadingUpdate and _updateRequired.
  */
@@ -215,7 +215,7 @@ namespace Dornefen.Windows
 					Window.LoadRegionsAsync();
 					return;
 				}
-				Window.ConnectVpnAsync(true, false);
+				Window.CheckForUpdatesAsync(true, false);
 			}
 
 			internal bool CanCheckForUpdates() => !Window._downloadingUpdate;
@@ -283,7 +283,7 @@ namespace Dornefen.Windows
 
 			internal bool CanChangeRegion() => Window.TrayCanChangeRegion;
 
-			internal void OpenRegionSelector() => Window.OnDnsToggleClicked(Window, new RoutedEventArgs());
+			internal void ToggleAutoStart() => Window.OnAutoStartToggleClicked(Window, new RoutedEventArgs());
 
 			internal bool IsReadyState() => Window.TrayReady;
 
@@ -365,7 +365,7 @@ namespace Dornefen.Windows
 				// it runs.
 				if (_vpnDesired && !_exitRequested && !_updateRequired && !_downloadingUpdate)
 				{
-					await ConnectVpnAsync(false, true);
+					await CheckForUpdatesAsync(false, true);
 					// Pending is read again on each pass, so a check started while waiting is also
 					// waited for.
 					while (!_updatePolicy.Pending.IsCompleted)
@@ -405,7 +405,7 @@ namespace Dornefen.Windows
 				throw new OperationCanceledException(cancellationToken);
 		}
 
-		private async Task ConnectVpnAsync(bool manualCheck, bool silent)
+		private async Task CheckForUpdatesAsync(bool manualCheck, bool silent)
 		{
 			if (_exitRequested || _downloadingUpdate)
 				return;
@@ -445,7 +445,7 @@ namespace Dornefen.Windows
 					// A critical release passes its own version code, for example 42. A
 					// non-critical release found while an update is required passes the policy
 					// minimum. The offer is forced only when the release meets that minimum.
-					await StartVpnAsync(release.IsCritical ? release.VersionCode : _updatePolicy.Minimum);
+					await RequireUpdateAsync(release.IsCritical ? release.VersionCode : _updatePolicy.Minimum);
 					if (release.VersionCode >= _updatePolicy.Minimum)
 						ShowUpdateOffer(release, true);
 					return;

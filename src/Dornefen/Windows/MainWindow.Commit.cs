@@ -19,7 +19,7 @@ namespace Dornefen.Windows;
 
 public partial class MainWindow : Window
 {
-    private async void OnConnectClickedAsync(object sender, RoutedEventArgs e)
+    private async void OnCommitRetryClicked(object sender, RoutedEventArgs e)
     {
         await ProcessActivationAsync();
     }
@@ -186,7 +186,7 @@ public partial class MainWindow : Window
         await _vpnStartTask;
     }
 
-    private void OnRegionSetupClickedAsync(object sender, RoutedEventArgs e)
+    private void OnWindowLoaded(object sender, RoutedEventArgs e)
     {
         RunStartupAsync();
     }

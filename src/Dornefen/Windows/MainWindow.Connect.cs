@@ -214,7 +214,7 @@ public partial class MainWindow
             {
                 // As in the catalog load, a refused version requires the next one.
                 ReportError(StringTable.GetString687());
-                await StartVpnAsync(20261054);
+                await RequireUpdateAsync(20261054);
             }
             catch (ClientException validation)
             {

@@ -34,7 +34,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void ConnectLayoutEvents()
     {
-        Loaded += OnRegionSetupClickedAsync;
+        Loaded += OnWindowLoaded;
         StateChanged += OnStateChanged;
         Closing += OnClosing;
         PreviewMouseLeftButtonDown += OnTitleBarMouseDown;
@@ -51,22 +51,21 @@ public partial class MainWindow : Window
         DevicesToggleButton.Click += OnDevicesToggleClicked;
         RefreshDeviceInfoButton.Click += OnRefreshDeviceInfoClicked;
         DevicesActivateButton.Click += StartActivation;
-        // OnDnsToggleClicked toggles the logon shortcut through SetAutoStart and leaves the VPN alone.
-        AutoConnectToggleButton.Click += OnDnsToggleClicked;
+        AutoConnectToggleButton.Click += OnAutoStartToggleClicked;
         DnsSaveMenuItem.Click += OnDnsPreferenceSaveClicked;
         DnsToggleButton.Click += OnDnsPreferenceSaveClicked;
         ExternalLinkButton.Click += OpenExternalLink;
-        ActivationCodeBox.PasswordChanged += OnSettingsActionClicked;
-        ActivationCellsPanel.Loaded += OnActivationCodeChanged;
-        ActivationSecondaryButton.Click += OnSettingsRefreshClicked;
+        ActivationCodeBox.PasswordChanged += OnActivationCodeChanged;
+        ActivationCellsPanel.Loaded += OnActivationCellsLoaded;
+        ActivationSecondaryButton.Click += OnPasteActivationCodeClicked;
         SubmitActivationButton.Click += OnSubmitActivationClicked;
         ActivationBackButton.Click += GoBackFromActivation;
-        CommitRetryButton.Click += OnConnectClickedAsync;
+        CommitRetryButton.Click += OnCommitRetryClicked;
         CommitBackButton.Click += OnCommitBackClicked;
         DisclosurePolicyScroll.ScrollChanged += OnDisclosureScrollChanged;
         DisclosureLinkButton.Click += OpenDisclosureLink;
         DisclosureContinueButton.Click += OnDisclosureAcceptClicked;
-        DisclosureSecondaryButton.Click += OnAutoConnectToggleClicked;
+        DisclosureSecondaryButton.Click += OnDisclosureDeclineClicked;
         OnboardingInternationalCard.MouseLeftButtonUp += SelectInternationalRegion;
         // Both region radio buttons raise RefreshRegionSetupState on Checked, so the setup view is
         // re-evaluated whichever option becomes selected, including via the card MouseLeftButtonUp
@@ -86,8 +85,8 @@ public partial class MainWindow : Window
         UpdateCloseButton.Click += OnCloseButtonClick;
         UpdateDismissButton.Click += OnUpdateDismissClick;
         UpdateInstallButton.Click += OnUpdateInstallClick;
-        UpdateLaterButton.Click += IsAutoConnectEnabled;
-        UpdateExitButton.Click += OnDisconnectClick;
+        UpdateLaterButton.Click += PostponeUpdateOffer;
+        UpdateExitButton.Click += OnExitClick;
     }
 
     /// <summary>
@@ -166,7 +165,7 @@ public partial class MainWindow : Window
         PasteActivationCode();
     }
 
-    private void OnBackRequested(object sender, EventArgs e) => UpdateConnectionElapsed();
+    private void OnConnectionClockTick(object sender, EventArgs e) => UpdateConnectionElapsed();
 
     /// <summary>
     /// Matches only when Tag holds a boxed long equal to _connectedNodeId; a null tag or a tag of
@@ -235,9 +234,9 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Forwards to StartVpnAsync with a fixed argument and returns its task directly.
+    /// Forwards to RequireUpdateAsync with a fixed argument and returns its task directly.
     /// </summary>
-    private Task EnsureCatalogAsync() => StartVpnAsync(20261054);
+    private Task RequireNextVersionAsync() => RequireUpdateAsync(20261054);
 
     private void ResetConnectionState()
     {
@@ -247,7 +246,7 @@ public partial class MainWindow : Window
         StopVpnAsync(null);
     }
 
-    private void OnRefreshRequested(object sender, EventArgs e) => CheckForUpdatesAsync2();
+    private void OnRecoveryTimerTick(object sender, EventArgs e) => RunRecoveryPassAsync();
 
     /// <summary>
     /// Resets the recovery time to MinValue so the next recovery attempt is already due. It also
@@ -261,7 +260,7 @@ public partial class MainWindow : Window
         _nextRecoveryAt = DateTimeOffset.MinValue;
         if (_vpnConnected)
             _nextHealthAt = DateTimeOffset.MinValue;
-        CheckForUpdatesAsync2();
+        RunRecoveryPassAsync();
     }
 
     private async void OnRefreshCatalogClicked(object sender, EventArgs e)

@@ -58,7 +58,7 @@ namespace Dornefen.Windows
         /// UpdatePolicyStatus runs on both the success and the failure path, so the displayed state
         /// is re-read even when SetAutoStart throws.
         /// </summary>
-        private void OnDnsToggleClicked(object sender, RoutedEventArgs e)
+        private void OnAutoStartToggleClicked(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -248,7 +248,7 @@ namespace Dornefen.Windows
             }
         }
 
-        private void OnSettingsActionClicked(object sender, RoutedEventArgs e)
+        private void OnActivationCodeChanged(object sender, RoutedEventArgs e)
         {
             RefreshActivationCells();
         }
@@ -264,7 +264,7 @@ namespace Dornefen.Windows
                 _ = SubmitActivationAsync();
         }
 
-        private void OnSettingsRefreshClicked(object sender, RoutedEventArgs e)
+        private void OnPasteActivationCodeClicked(object sender, RoutedEventArgs e)
         {
             PasteActivationCode();
         }

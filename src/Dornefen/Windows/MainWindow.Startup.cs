@@ -3,7 +3,7 @@
  * setup page to show, re-checks an activation code a limited number of times, and performs one
  * guarded reconnection pass. RunStartupAsync starts LoadRegionsAsync and LoadSubscriptionAsync
  * together, then picks the activation, disclosure, region setup or home page from the
- * stored key and _profile. CheckForUpdatesAsync2 may call LoadRegionsAsync again when no server is
+ * stored key and _profile. RunRecoveryPassAsync may call LoadRegionsAsync again when no server is
  * active or the last load is older than 12 seconds. The _loadingRegions and _recoveryBusy flags
  * keep overlapping runs out, while _profile, _vpnConnected and _nextRecoveryAt carry state between
  * the methods.
@@ -110,7 +110,7 @@ public partial class MainWindow : Window
                         }
                     }
                     // This runs even when every entry was filtered out, so an empty catalog still
-                    // counts as a fresh load for the 12-second check in CheckForUpdatesAsync2.
+                    // counts as a fresh load for the 12-second check in RunRecoveryPassAsync.
                     SetServiceStatus(true);
                     _lastCatalogLoad = DateTimeOffset.UtcNow;
                     RegionSelector.Items.Clear();
@@ -140,9 +140,9 @@ public partial class MainWindow : Window
                 }
                 catch (ProtocolException)
                 {
-                    // This ends the load without a retry and hands off to StartVpnAsync, whose
+                    // This ends the load without a retry and hands off to RequireUpdateAsync, whose
                     // task is not awaited here.
-                    StartVpnAsync(20261054);
+                    RequireUpdateAsync(20261054);
                     return;
                 }
                 catch (ClientException ex)
@@ -199,9 +199,9 @@ public partial class MainWindow : Window
         _serviceTimer.Start();
         if (_updatePolicy.Required)
         {
-            // When an update is required, startup waits for StartVpnAsync with the policy's
+            // When an update is required, startup waits for RequireUpdateAsync with the policy's
             // minimum before going on.
-            await StartVpnAsync(_updatePolicy.Minimum);
+            await RequireUpdateAsync(_updatePolicy.Minimum);
         }
         if (Application.Current is App app && app.ConsumePendingActivation())
         {
@@ -209,7 +209,7 @@ public partial class MainWindow : Window
         }
         else
         {
-            ConnectVpnAsync(false, false);
+            CheckForUpdatesAsync(false, false);
         }
         // Nothing past this point runs until the update policy's pending task finishes, and an
         // exit request during that wait ends startup.
@@ -317,13 +317,13 @@ public partial class MainWindow : Window
                 await ApplyRegionAsync(storedKey);
             }
         }
-        // Set only after a page is chosen; CheckForUpdatesAsync2 passes this flag to
+        // Set only after a page is chosen; RunRecoveryPassAsync passes this flag to
         // RetryPolicy.CanAttempt.
         _recoveryReady = true;
         if (_vpnDesired)
         {
             // Started without awaiting, so startup finishes while the reconnection pass runs.
-            CheckForUpdatesAsync2();
+            RunRecoveryPassAsync();
         }
     }
 
@@ -375,7 +375,7 @@ public partial class MainWindow : Window
     /// When connected, this may start a health poll. Otherwise, once the backoff time has passed,
     /// it revalidates the subscription, refreshes the catalog if needed and starts the VPN.
     /// </summary>
-    private async Task CheckForUpdatesAsync2()
+    private async Task RunRecoveryPassAsync()
     {
         if (_manualConnectPending || !RetryPolicy.CanAttempt(_vpnDesired, _recoveryReady, _exitRequested, !_updatePolicy.CanStart || _updateRequired || _downloadingUpdate, _recoveryBusy, _vpnConnecting, _vpnStopping))
         {

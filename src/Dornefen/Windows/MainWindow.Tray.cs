@@ -57,7 +57,7 @@ readonly DispatcherTimer _vpnMonitor=new(){Interval=TimeSpan.FromSeconds(3)};
 /// </summary>
 readonly FlagFile _vpnIntent=new(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),StringTable.CachedString22(),StringTable.CachedString312()));
 /// <summary>
-/// Runs OnRefreshRequested every second from InitializeVpnState until StopNetworkWatch stops it.
+/// Runs OnRecoveryTimerTick every second from InitializeVpnState until StopNetworkWatch stops it.
 /// </summary>
 readonly DispatcherTimer _recoveryTimer=new(){Interval=TimeSpan.FromSeconds(1)};
 /// <summary>
@@ -140,9 +140,9 @@ return;
 if(TrayUpdateLocked){
 AddSeparator();
 AddDisabledLabel(StringTable.CachedString266());
-AddMenuItem(StringTable.CachedString267(),()=>ConnectVpnAsync(true,false),()=>!_exitRequested&&!_downloadingUpdate,false);
+AddMenuItem(StringTable.CachedString267(),()=>CheckForUpdatesAsync(true,false),()=>!_exitRequested&&!_downloadingUpdate,false);
 AddSeparator();
-AddMenuItem(StringTable.CachedString268(),DisconnectVpn,()=>!_exitRequested,false);
+AddMenuItem(StringTable.CachedString268(),ExitApplication,()=>!_exitRequested,false);
 return;
 }
 AddSeparator();
@@ -181,17 +181,17 @@ AddMenuItem(StringTable.CachedString283(),()=>StartActivation(this,new RoutedEve
 AddMenuItem(StringTable.CachedString284(),()=>PingApiAsync(),()=>TrayReady,false);
 AddSeparator();
 AddMenuItem(StringTable.CachedString285(),()=>OpenRegionSettings(this,new RoutedEventArgs()),()=>TrayCanChangeRegion,false);
-AddMenuItem(StringTable.CachedString286(),()=>OnDnsToggleClicked(this,new RoutedEventArgs()),()=>TrayReady,IsAutoConnectEnabled());
-AddMenuItem(StringTable.CachedString287(),()=>OnSettingsRefreshClicked(this,new RoutedEventArgs()),()=>TrayReady,false);
+AddMenuItem(StringTable.CachedString286(),()=>OnAutoStartToggleClicked(this,new RoutedEventArgs()),()=>TrayReady,IsAutoConnectEnabled());
+AddMenuItem(StringTable.CachedString287(),()=>OnPasteActivationCodeClicked(this,new RoutedEventArgs()),()=>TrayReady,false);
 AddSeparator();
-AddMenuItem(StringTable.CachedString288(),()=>ConnectVpnAsync(true,false),()=>TrayReady,false);
+AddMenuItem(StringTable.CachedString288(),()=>CheckForUpdatesAsync(true,false),()=>TrayReady,false);
 AddMenuItem(StringTable.CachedString289(),()=>OnSupportClicked(this,new RoutedEventArgs()),()=>TrayReady,false);
 AddMenuItem(StringTable.CachedString290(),()=>OpenExternalLink(this,new RoutedEventArgs()),()=>TrayReady,false);
 AddMenuItem(StringTable.CachedString291(),()=>OpenDisclosureLink(this,new RoutedEventArgs()),()=>TrayReady,false);
 AddMenuItem(StringTable.CachedString292(),()=>OnRefreshCatalogClicked(this,EventArgs.Empty),()=>TrayReady,false);
 AddSeparator();
-// Disconnect stays available whenever exit is not requested, even when TrayReady is false.
-AddMenuItem(StringTable.CachedString268(),DisconnectVpn,()=>!_exitRequested,false);
+// Exit stays available whenever exit is not requested, even when TrayReady is false.
+AddMenuItem(StringTable.CachedString268(),ExitApplication,()=>!_exitRequested,false);
 AddDisabledLabel(StringTable.CachedString293());
 }
 /// <summary>
@@ -236,21 +236,21 @@ ShowWindow();
 /// one is not recorded, and the view hides either way. It is ignored while an update is required or
 /// downloading.
 /// </summary>
-void IsAutoConnectEnabled(object sender,RoutedEventArgs e){
+void PostponeUpdateOffer(object sender,RoutedEventArgs e){
 if(_updateRequired||_downloadingUpdate)return;
 var release=_offeredRelease;
 if(release is not null&&!release.IsCritical)_postponedUpdates.Add(release.VersionCode);
 _offeredRelease=null;UpdateRequiredView.Visibility=Visibility.Collapsed;
 }
-void OnDisconnectClick(object sender,RoutedEventArgs e){if(!_downloadingUpdate)DisconnectVpn();}
+void OnExitClick(object sender,RoutedEventArgs e){if(!_downloadingUpdate)ExitApplication();}
 /// <summary>
 /// While downloading this only hides the window. When an update is required it disconnects.
 /// Otherwise it postpones the offer.
 /// </summary>
 void OnUpdateDismissClick(object sender,RoutedEventArgs e){
 if(_downloadingUpdate){HideWindow();return;}
-if(_updateRequired){DisconnectVpn();return;}
-IsAutoConnectEnabled(sender,e);
+if(_updateRequired){ExitApplication();return;}
+PostponeUpdateOffer(sender,e);
 }
 static void ReportError(string message){
 Logger.Write(message);
@@ -289,7 +289,7 @@ _vpnDesired=VersionGate.IsBlocked(_vpnIntent.IsSet(),IsAutoConnectEnabled(),IsWi
 if(upgraded&&_vpnDesired)SetVpnDesired(true);
 // Called after WasUpgraded has been read above.
 _updatePolicy.Downgrade();
-_recoveryTimer.Tick+=OnRefreshRequested;
+_recoveryTimer.Tick+=OnRecoveryTimerTick;
 _recoveryTimer.Start();
 // These events arrive off the UI thread, so the handlers only queue work onto the dispatcher.
 NetworkChange.NetworkAvailabilityChanged+=OnNetworkAvailabilityChanged;
@@ -333,19 +333,19 @@ void ShowWindow(){
 ShowInTaskbar=true;Show();WindowState=WindowState.Normal;Activate();
 }
 /// <summary>
-/// Starts ConnectVpnAsync(false,false) without awaiting it. When idle with no server it loads
+/// Starts CheckForUpdatesAsync(false,false) without awaiting it. When idle with no server it loads
 /// regions, and otherwise it refreshes the service status.
 /// </summary>
 internal void OnTrayOpen(){
 ShowWindow();
-ConnectVpnAsync(false,false);
+CheckForUpdatesAsync(false,false);
 if(!_vpnConnected&&!_vpnConnecting&&!HasActiveServer){LoadRegionsAsync();return;}
 PingApiAsync();
 }
 void HideWindow(){
 ShowInTaskbar=false;Hide();
 }
-void DisconnectVpn()=>DisconnectVpnAsync(false);
+void ExitApplication()=>ExitAsync(false);
 /// <summary>
 /// Cancels the close and hides to the tray unless exit was requested or the Windows session is
 /// ending.

@@ -106,8 +106,7 @@ public partial class MainWindow : Window
         // would each fire on every tick.
         if (_connectionClockInitialized) return;
         _connectionClockInitialized = true;
-        // OnBackRequested only calls UpdateConnectionElapsed, so each tick refreshes the clock.
-        _connectionClockTicker.Tick += OnBackRequested;
+        _connectionClockTicker.Tick += OnConnectionClockTick;
     }
 
     void UpdateConnectionElapsed()

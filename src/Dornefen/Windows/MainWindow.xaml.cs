@@ -119,32 +119,32 @@ public partial class MainWindow : Window
     private bool _changingRegionFromSettings;
     private bool _refreshingDevices;
 
-    private static string NormalizeActivationCode(string ab)
-        => Regex.IsMatch(ab, StringTable.CachedString208()) ? ab.Replace(StringTable.CachedString209(), StringTable.CachedString1()) : ab;
+    private static string NormalizeActivationCode(string code)
+        => Regex.IsMatch(code, StringTable.CachedString208()) ? code.Replace(StringTable.CachedString209(), StringTable.CachedString1()) : code;
 
-    private static string FormatActivationCode(string ab)
-        => Regex.IsMatch(ab, StringTable.CachedString210()) ? $"{ab[..1]}{StringTable.CachedString209()}{ab[1..4]}{StringTable.CachedString209()}{ab[4..6]}{StringTable.CachedString209()}{ab[6..8]}{StringTable.CachedString209()}{ab[8..10]}{StringTable.CachedString209()}{ab[10..]}" : ab;
+    private static string FormatActivationCode(string code)
+        => Regex.IsMatch(code, StringTable.CachedString210()) ? $"{code[..1]}{StringTable.CachedString209()}{code[1..4]}{StringTable.CachedString209()}{code[4..6]}{StringTable.CachedString209()}{code[6..8]}{StringTable.CachedString209()}{code[8..10]}{StringTable.CachedString209()}{code[10..]}" : code;
 
     private Grid CreateCellRow()
     {
         // Builds one 16-column row: columns listed in SlotColumns get star width for a cell, and
         // every other column is 10 px wide and holds a non-clickable separator glyph.
-        var ab = new Grid();
-        for (var ac = 0; ac < 16; ac++)
+        var row = new Grid();
+        for (var column = 0; column < 16; column++)
         {
-            var ad = Array.Exists(SlotColumns, ae => ae == ac);
-            ab.ColumnDefinitions.Add(new ColumnDefinition { Width = ad ? new GridLength(1, GridUnitType.Star) : new GridLength(10) });
-            if (ad) continue;
-            var aj = new TextBlock { Text = StringTable.CachedString209(), FontSize = 17, Foreground = Ink, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new Thickness(0, 0, 0, 4) };
-            aj.IsHitTestVisible = false;
-            Grid.SetColumn(aj, ac);
-            ab.Children.Add(aj);
+            var isSlot = Array.Exists(SlotColumns, slotColumn => slotColumn == column);
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = isSlot ? new GridLength(1, GridUnitType.Star) : new GridLength(10) });
+            if (isSlot) continue;
+            var separator = new TextBlock { Text = StringTable.CachedString209(), FontSize = 17, Foreground = Ink, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new Thickness(0, 0, 0, 4) };
+            separator.IsHitTestVisible = false;
+            Grid.SetColumn(separator, column);
+            row.Children.Add(separator);
         }
-        ActivationCellsPanel.Children.Add(ab);
-        return ab;
+        ActivationCellsPanel.Children.Add(row);
+        return row;
     }
 
-    private void OnActivationCodeChanged(object ab, RoutedEventArgs ac)
+    private void OnActivationCellsLoaded(object sender, RoutedEventArgs e)
         => RefreshActivationCells();
 
     private void RefreshActivationCells()
@@ -153,100 +153,100 @@ public partial class MainWindow : Window
         _refreshingActivationCells = true;
         try
         {
-            var ab = ActivationCodeBox.Password;
+            var code = ActivationCodeBox.Password;
             // Rounds the code length up to a whole number of rows, with at least one row, capped
             // at the limit: length 0 gives 11, length 12 gives 22, and length 25 gives 33, capped
             // to 32.
-            var ac = Math.Min(ActivationCellLimit, Math.Max(StandardActivationLength, (ab.Length + StandardActivationLength - 1) / StandardActivationLength * StandardActivationLength));
-            while (_activationSlots.Count > ac)
+            var cellCount = Math.Min(ActivationCellLimit, Math.Max(StandardActivationLength, (code.Length + StandardActivationLength - 1) / StandardActivationLength * StandardActivationLength));
+            while (_activationSlots.Count > cellCount)
             {
-                var ad = _activationSlots[^1];
-                ((Grid)ad.Parent).Children.Remove(ad);
+                var lastCell = _activationSlots[^1];
+                ((Grid)lastCell.Parent).Children.Remove(lastCell);
                 _activationSlots.RemoveAt(_activationSlots.Count - 1);
             }
-            while (ActivationCellsPanel.Children.Count > (ac + 10) / StandardActivationLength) ActivationCellsPanel.Children.RemoveAt(ActivationCellsPanel.Children.Count - 1);
-            while (_activationSlots.Count < ac)
+            while (ActivationCellsPanel.Children.Count > (cellCount + 10) / StandardActivationLength) ActivationCellsPanel.Children.RemoveAt(ActivationCellsPanel.Children.Count - 1);
+            while (_activationSlots.Count < cellCount)
             {
                 // Only the first cell is a tab stop, so Tab enters the code once instead of
                 // stepping through every cell; the empty ContextMenu replaces the TextBox default
                 // menu.
-                var ad = new TextBox { MaxLength = 1, CharacterCasing = CharacterCasing.Upper, FontSize = 19, Padding = new Thickness(0), TextAlignment = TextAlignment.Center, Margin = new Thickness(2, 3, 2, 3), Height = 40, BorderThickness = new Thickness(0), BorderBrush = _cellLine, Background = Brushes.Transparent, Foreground = Ink, HorizontalContentAlignment = System.Windows.HorizontalAlignment.Center, VerticalContentAlignment = System.Windows.VerticalAlignment.Center, IsTabStop = _activationSlots.Count == 0, ContextMenu = new ContextMenu() };
-                ad.Tag = _activationSlots.Count;
-                AutomationProperties.SetName(ad, $"{StringTable.CachedString211()}{_activationSlots.Count + 1}");
+                var cell = new TextBox { MaxLength = 1, CharacterCasing = CharacterCasing.Upper, FontSize = 19, Padding = new Thickness(0), TextAlignment = TextAlignment.Center, Margin = new Thickness(2, 3, 2, 3), Height = 40, BorderThickness = new Thickness(0), BorderBrush = _cellLine, Background = Brushes.Transparent, Foreground = Ink, HorizontalContentAlignment = System.Windows.HorizontalAlignment.Center, VerticalContentAlignment = System.Windows.VerticalAlignment.Center, IsTabStop = _activationSlots.Count == 0, ContextMenu = new ContextMenu() };
+                cell.Tag = _activationSlots.Count;
+                AutomationProperties.SetName(cell, $"{StringTable.CachedString211()}{_activationSlots.Count + 1}");
                 // The template reduces each cell to a content host plus a 20 px underline whose
                 // colour is bound to the cell's own properties, so setting BorderBrush later
                 // recolours the underline.
-                var ae = new ControlTemplate(typeof(TextBox));
-                var af = new FrameworkElementFactory(typeof(Grid));
-                af.SetBinding(Panel.BackgroundProperty, new Binding(StringTable.CachedString212()) { RelativeSource = RelativeSource.TemplatedParent });
-                var ag = new FrameworkElementFactory(typeof(ScrollViewer), StringTable.CachedString213());
-                ag.SetValue(MarginProperty, new Thickness(0, 0, 0, 3));
-                ag.SetValue(HorizontalAlignmentProperty, System.Windows.HorizontalAlignment.Center);
-                ag.SetValue(VerticalAlignmentProperty, System.Windows.VerticalAlignment.Center);
-                af.AppendChild(ag);
-                var ah = new FrameworkElementFactory(typeof(Border));
-                ah.SetValue(WidthProperty, 20.0);
-                ah.SetValue(HeightProperty, 1.8);
-                ah.SetValue(HorizontalAlignmentProperty, System.Windows.HorizontalAlignment.Center);
-                ah.SetValue(VerticalAlignmentProperty, System.Windows.VerticalAlignment.Bottom);
-                ah.SetValue(Border.CornerRadiusProperty, new CornerRadius(0.9));
-                ah.SetValue(IsHitTestVisibleProperty, false);
-                ah.SetBinding(Border.BackgroundProperty, new Binding(StringTable.CachedString214()) { RelativeSource = RelativeSource.TemplatedParent });
-                af.AppendChild(ah);
-                ae.VisualTree = af;
-                ad.Template = ae;
-                ad.GotKeyboardFocus += (_, __) => FocusActivationCell(_activationSlots.IndexOf(ad));
-                ad.LostKeyboardFocus += OnKeyboardFocusChanged;
+                var template = new ControlTemplate(typeof(TextBox));
+                var root = new FrameworkElementFactory(typeof(Grid));
+                root.SetBinding(Panel.BackgroundProperty, new Binding(StringTable.CachedString212()) { RelativeSource = RelativeSource.TemplatedParent });
+                var host = new FrameworkElementFactory(typeof(ScrollViewer), StringTable.CachedString213());
+                host.SetValue(MarginProperty, new Thickness(0, 0, 0, 3));
+                host.SetValue(HorizontalAlignmentProperty, System.Windows.HorizontalAlignment.Center);
+                host.SetValue(VerticalAlignmentProperty, System.Windows.VerticalAlignment.Center);
+                root.AppendChild(host);
+                var underline = new FrameworkElementFactory(typeof(Border));
+                underline.SetValue(WidthProperty, 20.0);
+                underline.SetValue(HeightProperty, 1.8);
+                underline.SetValue(HorizontalAlignmentProperty, System.Windows.HorizontalAlignment.Center);
+                underline.SetValue(VerticalAlignmentProperty, System.Windows.VerticalAlignment.Bottom);
+                underline.SetValue(Border.CornerRadiusProperty, new CornerRadius(0.9));
+                underline.SetValue(IsHitTestVisibleProperty, false);
+                underline.SetBinding(Border.BackgroundProperty, new Binding(StringTable.CachedString214()) { RelativeSource = RelativeSource.TemplatedParent });
+                root.AppendChild(underline);
+                template.VisualTree = root;
+                cell.Template = template;
+                cell.GotKeyboardFocus += (_, __) => FocusActivationCell(_activationSlots.IndexOf(cell));
+                cell.LostKeyboardFocus += OnKeyboardFocusChanged;
                 // Focus is deferred through the dispatcher so that it runs after the TextBox has
                 // finished handling the click, which would otherwise leave focus wherever the
                 // click landed.
-                ad.PreviewMouseLeftButtonDown += (_, __) => { _activationSelectAll = false; Dispatcher.BeginInvoke(() => FocusActivationCell(_activationSlots.IndexOf(ad))); };
-                ad.PreviewTextInput += OnActivationPreviewTextInput;
-                ad.PreviewKeyDown += OnActivationPreviewKeyDown;
-                DataObject.AddPastingHandler(ad, OnPastingBlocked);
+                cell.PreviewMouseLeftButtonDown += (_, __) => { _activationSelectAll = false; Dispatcher.BeginInvoke(() => FocusActivationCell(_activationSlots.IndexOf(cell))); };
+                cell.PreviewTextInput += OnActivationPreviewTextInput;
+                cell.PreviewKeyDown += OnActivationPreviewKeyDown;
+                DataObject.AddPastingHandler(cell, OnPastingBlocked);
                 // A new row is created whenever the slot index starts a multiple of 11; otherwise
                 // the cell joins the existing row at index / 11.
-                var ay = _activationSlots.Count % StandardActivationLength == 0 ? CreateCellRow() : (Grid)ActivationCellsPanel.Children[_activationSlots.Count / StandardActivationLength];
-                Grid.SetColumn(ad, SlotColumns[_activationSlots.Count % StandardActivationLength]);
-                ay.Children.Add(ad);
-                _activationSlots.Add(ad);
+                var row = _activationSlots.Count % StandardActivationLength == 0 ? CreateCellRow() : (Grid)ActivationCellsPanel.Children[_activationSlots.Count / StandardActivationLength];
+                Grid.SetColumn(cell, SlotColumns[_activationSlots.Count % StandardActivationLength]);
+                row.Children.Add(cell);
+                _activationSlots.Add(cell);
             }
-            for (var ad = 0; ad < ac; ad++)
+            for (var index = 0; index < cellCount; index++)
             {
-                var ae = _activationSlots[ad];
-                var af = ad < ab.Length ? ab.Substring(ad, 1) : StringTable.CachedString1();
-                if (ae.Text != af) ae.Text = af;
+                var cell = _activationSlots[index];
+                var character = index < code.Length ? code.Substring(index, 1) : StringTable.CachedString1();
+                if (cell.Text != character) cell.Text = character;
                 // A cell is highlighted when it has focus, or, when no cell has focus, when it is
                 // the caret cell: for a 5-character code in 11 cells, that is cell 5.
-                var ag = ae.IsKeyboardFocusWithin || ad == Math.Min(ab.Length, ac - 1) && !ActivationCellsPanel.IsKeyboardFocusWithin;
-                ae.BorderBrush = ag ? Green : _cellLine;
-                ae.BorderThickness = new Thickness(0);
+                var highlighted = cell.IsKeyboardFocusWithin || index == Math.Min(code.Length, cellCount - 1) && !ActivationCellsPanel.IsKeyboardFocusWithin;
+                cell.BorderBrush = highlighted ? Green : _cellLine;
+                cell.BorderThickness = new Thickness(0);
                 // Select-all shading covers only cells that hold a character, not the empty
                 // trailing cells.
-                ae.Background = _activationSelectAll && ad < ab.Length ? Selected : Brushes.Transparent;
+                cell.Background = _activationSelectAll && index < code.Length ? Selected : Brushes.Transparent;
             }
         }
         finally { _refreshingActivationCells = false; }
     }
 
-    private void FocusActivationCell(int ab)
+    private void FocusActivationCell(int index)
     {
         RefreshActivationCells();
         if (_activationSlots.Count == 0) return;
         // Focus is clamped to an existing cell, while the caret index is clamped to the password
         // length. With 11 characters, index 11 focuses cell 10 but keeps the caret at 11, so the
         // next key appends a character and the refresh grows the grid to 22 cells.
-        var ac = Math.Clamp(ab, 0, _activationSlots.Count - 1);
-        _activationSlots[ac].Focus();
-        _activationCellIndex = Math.Clamp(ab, 0, ActivationCodeBox.Password.Length);
+        var cellIndex = Math.Clamp(index, 0, _activationSlots.Count - 1);
+        _activationSlots[cellIndex].Focus();
+        _activationCellIndex = Math.Clamp(index, 0, ActivationCodeBox.Password.Length);
     }
 
     private void MoveCaretToEnd() => FocusActivationCell(ActivationCodeBox.Password.Length);
 
-    private void SetActivationCode(string ab, int ac)
+    private void SetActivationCode(string code, int caret)
     {
         // An over-long code is rejected whole, and the previous password stays unchanged.
-        if (ab.Length > ActivationCellLimit)
+        if (code.Length > ActivationCellLimit)
         {
             ActivationFeedback.Text = StringTable.CachedString215();
             ActivationFeedback.Foreground = Error;
@@ -255,9 +255,9 @@ public partial class MainWindow : Window
         _activationSelectAll = false;
         // Writing Password raises the change handler, which redraws the cells before
         // FocusActivationCell runs.
-        ActivationCodeBox.Password = ab.ToUpperInvariant();
+        ActivationCodeBox.Password = code.ToUpperInvariant();
         ActivationFeedback.Text = StringTable.CachedString1();
-        FocusActivationCell(ac);
+        FocusActivationCell(caret);
     }
 
     private void PasteActivationCode()
@@ -268,8 +268,8 @@ public partial class MainWindow : Window
             {
                 // Clipboard text is trimmed and normalized, then the caret goes to its end;
                 // clipboard access failures surface as ExternalException.
-                var ab = NormalizeActivationCode(System.Windows.Clipboard.GetText().Trim());
-                SetActivationCode(ab, ab.Length);
+                var code = NormalizeActivationCode(System.Windows.Clipboard.GetText().Trim());
+                SetActivationCode(code, code.Length);
             }
         }
         catch (ExternalException)
@@ -279,77 +279,77 @@ public partial class MainWindow : Window
         }
     }
 
-    private void OnActivationPreviewTextInput(object ab, System.Windows.Input.TextCompositionEventArgs ac)
+    private void OnActivationPreviewTextInput(object sender, System.Windows.Input.TextCompositionEventArgs e)
     {
         // Always marked handled so that the cell TextBox never edits itself; every edit goes
         // through the password string instead.
-        ac.Handled = true;
-        if (string.IsNullOrEmpty(ac.Text) || ac.Text.Any(char.IsControl)) return;
-        var ad = _activationSelectAll ? StringTable.CachedString1() : ActivationCodeBox.Password;
-        var ae = _activationSelectAll ? 0 : Math.Min(_activationCellIndex, ad.Length);
-        var af = ac.Text == StringTable.CachedString209();
+        e.Handled = true;
+        if (string.IsNullOrEmpty(e.Text) || e.Text.Any(char.IsControl)) return;
+        var code = _activationSelectAll ? StringTable.CachedString1() : ActivationCodeBox.Password;
+        var caret = _activationSelectAll ? 0 : Math.Min(_activationCellIndex, code.Length);
+        var isSeparator = e.Text == StringTable.CachedString209();
         // A typed separator is dropped at the group boundaries that FormatActivationCode uses.
-        if (af && ae is 1 or 4 or 6 or 8 or 10) return;
-        var ag = NormalizeActivationCode(ac.Text);
+        if (isSeparator && caret is 1 or 4 or 6 or 8 or 10) return;
+        var input = NormalizeActivationCode(e.Text);
         // Typing overwrites rather than inserts where characters exist: with "ABC", caret 1 and
         // input "X", the result is "AXC" with caret 2, while at the end nothing is overwritten and
         // the character is appended.
-        var ah = Math.Min(ag.Length, ad.Length - ae);
-        SetActivationCode(ad.Remove(ae, ah).Insert(ae, ag), ae + ag.Length);
+        var overwritten = Math.Min(input.Length, code.Length - caret);
+        SetActivationCode(code.Remove(caret, overwritten).Insert(caret, input), caret + input.Length);
     }
 
-    private void OnActivationPreviewKeyDown(object ab, System.Windows.Input.KeyEventArgs ac)
+    private void OnActivationPreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
-        var ad = ActivationCodeBox.Password;
-        var ae = Math.Min(_activationCellIndex, ad.Length);
-        var af = (Keyboard.Modifiers & ModifierKeys.Control) != 0;
+        var code = ActivationCodeBox.Password;
+        var caret = Math.Min(_activationCellIndex, code.Length);
+        var control = (Keyboard.Modifiers & ModifierKeys.Control) != 0;
         // Ctrl+V and Shift+Insert both go through PasteActivationCode, so pasted text is
         // normalized and length-checked like typed text.
-        if (af && ac.Key == Key.V || (Keyboard.Modifiers & ModifierKeys.Shift) != 0 && ac.Key == Key.Insert) { ac.Handled = true; PasteActivationCode(); return; }
-        if (af && ac.Key == Key.A) { ac.Handled = true; _activationSelectAll = true; RefreshActivationCells(); return; }
+        if (control && e.Key == Key.V || (Keyboard.Modifiers & ModifierKeys.Shift) != 0 && e.Key == Key.Insert) { e.Handled = true; PasteActivationCode(); return; }
+        if (control && e.Key == Key.A) { e.Handled = true; _activationSelectAll = true; RefreshActivationCells(); return; }
         // Copy and cut are swallowed, so the code cannot be taken out of the cells through the
         // clipboard.
-        if (af && ac.Key is Key.C or Key.X) { ac.Handled = true; return; }
-        switch (ac.Key)
+        if (control && e.Key is Key.C or Key.X) { e.Handled = true; return; }
+        switch (e.Key)
         {
             case Key.Enter:
-                ac.Handled = true;
+                e.Handled = true;
                 SubmitActivationAsync();
                 break;
             case Key.Back:
-                ac.Handled = true;
+                e.Handled = true;
                 // Backspace at caret 0 removes the first character instead of doing nothing, and
                 // the caret stays at 0.
                 if (_activationSelectAll) SetActivationCode(StringTable.CachedString1(), 0);
-                else if (ae > 0) SetActivationCode(ad.Remove(ae - 1, 1), ae - 1);
-                else if (ad.Length > 0) SetActivationCode(ad.Remove(0, 1), 0);
+                else if (caret > 0) SetActivationCode(code.Remove(caret - 1, 1), caret - 1);
+                else if (code.Length > 0) SetActivationCode(code.Remove(0, 1), 0);
                 break;
             case Key.Delete:
-                ac.Handled = true;
+                e.Handled = true;
                 if (_activationSelectAll) SetActivationCode(StringTable.CachedString1(), 0);
-                else if (ae < ad.Length) SetActivationCode(ad.Remove(ae, 1), ae);
+                else if (caret < code.Length) SetActivationCode(code.Remove(caret, 1), caret);
                 break;
             case Key.Left:
-                ac.Handled = true;
+                e.Handled = true;
                 _activationSelectAll = false;
-                FocusActivationCell(Math.Max(0, ae - 1));
+                FocusActivationCell(Math.Max(0, caret - 1));
                 break;
             case Key.Right:
-                ac.Handled = true;
+                e.Handled = true;
                 _activationSelectAll = false;
                 // Right moves at most to the password length, one past the last character, and
                 // never into trailing empty cells.
-                FocusActivationCell(Math.Min(ad.Length, ae + 1));
+                FocusActivationCell(Math.Min(code.Length, caret + 1));
                 break;
             case Key.Home:
-                ac.Handled = true;
+                e.Handled = true;
                 _activationSelectAll = false;
                 FocusActivationCell(0);
                 break;
             case Key.End:
-                ac.Handled = true;
+                e.Handled = true;
                 _activationSelectAll = false;
-                FocusActivationCell(ad.Length);
+                FocusActivationCell(code.Length);
                 break;
         }
     }
@@ -398,17 +398,17 @@ public partial class MainWindow : Window
         CommitBackButton.Visibility = Visibility.Collapsed;
     }
 
-    private void ShowCommitError(string ab)
+    private void ShowCommitError(string message)
     {
         CommitProgress.Visibility = Visibility.Collapsed;
         CommitProgressMessage.Text = StringTable.CachedString221();
-        CommitError.Text = ab;
+        CommitError.Text = message;
         CommitError.Visibility = Visibility.Visible;
         CommitRetryButton.Visibility = Visibility.Visible;
         CommitBackButton.Visibility = Visibility.Visible;
     }
 
-    private void OnCommitBackClicked(object ab, RoutedEventArgs ac)
+    private void OnCommitBackClicked(object sender, RoutedEventArgs e)
     {
         // Ignored while a commit is running; otherwise it drops the pending code and returns to
         // code entry with the caret at the end.
@@ -420,7 +420,7 @@ public partial class MainWindow : Window
         MoveCaretToEnd();
     }
 
-    private void OpenDisclosureLink(object ab, System.Windows.RoutedEventArgs ac)
+    private void OpenDisclosureLink(object sender, System.Windows.RoutedEventArgs e)
     {
         try
         {
@@ -434,7 +434,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void OnDisclosureScrollChanged(object ab, ScrollChangedEventArgs ac)
+    private void OnDisclosureScrollChanged(object sender, ScrollChangedEventArgs e)
     {
         if (DisclosureContinueButton == null || DisclosurePolicyScroll == null) return;
         // Continue becomes enabled only after the policy is scrolled to within 3 px of its end,
@@ -442,7 +442,7 @@ public partial class MainWindow : Window
         DisclosureContinueButton.IsEnabled = DisclosurePolicyScroll.VerticalOffset + DisclosurePolicyScroll.ViewportHeight >= DisclosurePolicyScroll.ExtentHeight - 3;
     }
 
-    private void OnDisclosureAcceptClicked(object ab, RoutedEventArgs ac)
+    private void OnDisclosureAcceptClicked(object sender, RoutedEventArgs e)
     {
         try
         {
@@ -457,9 +457,9 @@ public partial class MainWindow : Window
         catch (UnauthorizedAccessException) { DisclosureError.Text = StringTable.CachedString225(); }
     }
 
-    private void OnAutoConnectToggleClicked(object ab, RoutedEventArgs ac)
+    private void OnDisclosureDeclineClicked(object sender, RoutedEventArgs e)
     {
-        DisconnectVpn();
+        ExitApplication();
     }
 
     private static string AutoConnectShortcut
