@@ -52,7 +52,7 @@ internal sealed class XrayRunner : IAsyncDisposable
 
   public async Task StartAsync(
     ImportedConfig configuration,
-    TunnelRelay readiness,
+    TunnelRelay relay,
     CancellationToken cancellation)
   {
     // A failed start also disposes the instance, so it can never be started a second time.
@@ -82,11 +82,11 @@ internal sealed class XrayRunner : IAsyncDisposable
     Directory.CreateDirectory(directory);
     _configPath = Path.Combine(directory, $"config-{Guid.NewGuid():N}.json");
 
-    string configuration_json = BuildConfig(configuration, Port, Username, Password);
+    string configurationJson = BuildConfig(configuration, Port, Username, Password);
 
     try
     {
-      await File.WriteAllTextAsync(_configPath, configuration_json, new UTF8Encoding(false), cancellation);
+      await File.WriteAllTextAsync(_configPath, configurationJson, new UTF8Encoding(false), cancellation);
 
       _process = Process.Start(new ProcessStartInfo
       {
@@ -114,12 +114,12 @@ internal sealed class XrayRunner : IAsyncDisposable
       using var http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(10) };
       // Success needs both a 2xx response and a rise in AuthorizedConnections across the request,
       // so a 2xx alone is not enough.
-      int before = readiness.AuthorizedConnections;
+      int before = relay.AuthorizedConnections;
       using var response = await http.GetAsync(
         new Uri("http://detectportal.firefox.com/canonical.html"),
         cancellation);
 
-      if (!response.IsSuccessStatusCode || readiness.AuthorizedConnections <= before)
+      if (!response.IsSuccessStatusCode || relay.AuthorizedConnections <= before)
       {
         throw new ClientException("Dornefen could not authorize traffic through the Xray SOCKS boundary.");
       }
@@ -142,7 +142,7 @@ internal sealed class XrayRunner : IAsyncDisposable
   /// <summary>
   /// Builds the Xray configuration for the local inbound port and its credentials.
   /// </summary>
-  private static string BuildConfig(ImportedConfig exit, int port, string user, string password)
+  private static string BuildConfig(ImportedConfig configuration, int port, string user, string password)
   {
     // The template needs at least one inbound with an accounts list and one outbound with vnext
     // users and realitySettings, and only the fields below are overwritten.
@@ -155,17 +155,17 @@ internal sealed class XrayRunner : IAsyncDisposable
 
     var vnext = config["outbounds"]![0]!["settings"]!["vnext"]![0]!;
     // The outbound port is fixed here and is not taken from the options.
-    vnext["port"] = 17890;
+    vnext["port"] = ImportedConfig.DefaultPort;
     var vlessUser = vnext["users"]![0]!;
-    vlessUser["id"] = exit.VlessUuid.ToString("D");
-    vlessUser["flow"] = exit.VlessFlow;
+    vlessUser["id"] = configuration.VlessUuid.ToString("D");
+    vlessUser["flow"] = configuration.VlessFlow;
 
     var reality = config["outbounds"]![0]!["streamSettings"]!["realitySettings"]!;
-    reality["serverName"] = exit.RealitySni;
+    reality["serverName"] = configuration.RealitySni;
     // A null or empty fingerprint falls back to "chrome".
-    reality["fingerprint"] = string.IsNullOrEmpty(exit.ClientFingerprint) ? "chrome" : exit.ClientFingerprint;
-    reality["publicKey"] = exit.RealityPublicKey;
-    reality["shortId"] = exit.RealityShortId;
+    reality["fingerprint"] = string.IsNullOrEmpty(configuration.ClientFingerprint) ? "chrome" : configuration.ClientFingerprint;
+    reality["publicKey"] = configuration.RealityPublicKey;
+    reality["shortId"] = configuration.RealityShortId;
 
     return config.ToJsonString();
   }

@@ -5,12 +5,12 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 /// <summary>
-/// // PURPOSE: Unsafe conversions for bounded native pixel and scalar views.
+/// Unsafe conversions for bounded native pixel and scalar views.
 /// </summary>
 internal sealed class MemoryHelper
 {
     /// <summary>
-    /// // PURPOSE: Expose a bounded native buffer as a typed read-only span.
+    /// Expose a bounded native buffer as a typed read-only span.
     /// </summary>
     internal static ReadOnlySpan<TElement> AsReadOnlySpan<TSource, TElement>(
         in TSource buffer,
@@ -19,7 +19,7 @@ internal sealed class MemoryHelper
             ref Unsafe.AsRef(in buffer)), length);
 
     /// <summary>
-    /// // PURPOSE: Return a typed managed reference at a zero-based element offset.
+    /// Return a typed managed reference at a zero-based element offset.
     /// </summary>
     internal static ref TElement GetElementRef<TSource, TElement>(
         ref TSource source,

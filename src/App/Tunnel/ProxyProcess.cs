@@ -14,7 +14,7 @@ using System.Threading.Tasks;
 using Text2;
 
 /// <summary>
-/// // PURPOSE: VLESS Reality proxy runner behind a local authenticated SOCKS5 inbound.
+/// VLESS Reality proxy runner behind a local authenticated SOCKS5 inbound.
 /// </summary>
 internal sealed class ProxyProcess : IAsyncDisposable
 {
@@ -127,7 +127,7 @@ internal sealed class ProxyProcess : IAsyncDisposable
                             new
                             {
                                 address = LocalizedText.Dv(),
-                                port = 17890,
+                                port = ImportedConfig.DefaultPort,
                                 users = new[]
                                 {
                                     new

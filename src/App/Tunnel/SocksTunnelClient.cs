@@ -11,7 +11,7 @@ internal sealed class SocksTunnelClient : IAsyncDisposable
 {
     private const string PipeName = "DornefenTunnel-v1";
     private volatile bool isRunning;
-    private bool userStop;
+    private bool stopOnDispose;
     private CancellationTokenSource? monitor;
 
     public bool IsRunning => isRunning;
@@ -29,19 +29,19 @@ internal sealed class SocksTunnelClient : IAsyncDisposable
         }
     }
 
-    public async Task StartAsync(ImportedConfig tunnelSettings, XrayRunner socksOptions, CancellationToken token, string? dnsServer)
+    public async Task StartAsync(ImportedConfig configuration, XrayRunner xray, CancellationToken token, string? dnsServer)
     {
         if (isRunning) throw new InvalidOperationException(Text2.LocalizedText.eW());
-        if (!socksOptions.IsRunning) throw new VpnException(Text2.LocalizedText.ew());
+        if (!xray.IsRunning) throw new VpnException(Text2.LocalizedText.ew());
 
-        ProxyProfile profile = new ProxyProfile(tunnelSettings.GatewayRouteExclusion, socksOptions.Port, socksOptions.Username, socksOptions.Password, dnsServer);
+        ProxyProfile profile = new ProxyProfile(configuration.GatewayRouteExclusion, xray.Port, xray.Username, xray.Password, dnsServer);
         ProxyResponse response = await ExchangeAsync(Text2.LocalizedText.et(), profile, token);
         if (!response.Ok) throw new VpnException(response.Error.Length > 0 ? response.Error : Text2.LocalizedText.eX());
 
         isRunning = response.Running;
         // The stop request on dispose is sent only if the helper reported the tunnel running after
         // start.
-        userStop = response.Running;
+        stopOnDispose = response.Running;
         // A polling loop left from an earlier start ends before the new one begins.
         monitor?.Cancel();
         monitor?.Dispose();
@@ -99,7 +99,7 @@ internal sealed class SocksTunnelClient : IAsyncDisposable
         monitor?.Cancel();
         monitor?.Dispose();
         monitor = null;
-        if (userStop)
+        if (stopOnDispose)
         {
             try
             {
@@ -111,7 +111,7 @@ internal sealed class SocksTunnelClient : IAsyncDisposable
             {
             }
         }
-        userStop = false;
+        stopOnDispose = false;
         isRunning = false;
     }
 

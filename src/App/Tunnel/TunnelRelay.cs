@@ -42,7 +42,7 @@ internal sealed class TunnelRelay : IAsyncDisposable
         if (_listener is not null) return;
         try
         {
-            var listener = new TcpListener(IPAddress.Loopback, 17890);
+            var listener = new TcpListener(IPAddress.Loopback, ImportedConfig.DefaultPort);
             // Up to 128 pending connections can queue before they are accepted.
             listener.Start(128);
             _listener = listener;

@@ -72,7 +72,7 @@ public partial class MainWindow : Window
                     {
                         throw new JsonException(StringTable.GetString707());
                     }
-                    List<ComboBoxItem> list = new List<ComboBoxItem>();
+                    List<ComboBoxItem> items = new List<ComboBoxItem>();
                     foreach (JsonElement current in jsonDocument.RootElement.EnumerateArray())
                     {
                         if (current.ValueKind != JsonValueKind.Object || !JsonHelpers.IsActiveEntry(current))
@@ -81,29 +81,29 @@ public partial class MainWindow : Window
                         }
                         // The name comes from up to three properties, and the first non-empty one
                         // is used.
-                        string text2 = GetJsonString(current, StringTable.GetString708());
-                        if (text2.Length == 0)
+                        string serverName = GetJsonString(current, StringTable.GetString708());
+                        if (serverName.Length == 0)
                         {
-                            text2 = GetJsonString(current, StringTable.GetString709());
+                            serverName = GetJsonString(current, StringTable.GetString709());
                         }
-                        if (text2.Length == 0)
+                        if (serverName.Length == 0)
                         {
-                            text2 = GetJsonString(current, StringTable.GetString710());
+                            serverName = GetJsonString(current, StringTable.GetString710());
                         }
                         // An entry is kept only when it has a name and an integer id of at least
                         // 1. The id becomes the item's Tag, which the selection below matches
                         // against targetTag.
-                        if (text2.Length != 0 && current.TryGetProperty(StringTable.GetString522(), out var value) && value.TryGetInt64(out var result2) && result2 >= 1)
+                        if (serverName.Length != 0 && current.TryGetProperty(StringTable.GetString522(), out var value) && value.TryGetInt64(out var serverId) && serverId >= 1)
                         {
                             // When the resolver returns null, the item gets the same cached id
                             // that the second selection fallback compares against.
-                            string regionId = ServerNameResolver.DisplayCountry(current, text2) ?? StringTable.CachedString1();
-                            RegionDisplay regionDisplay = DisplayForRegion(text2, regionId);
-                            list.Add(new ComboBoxItem
+                            string regionId = ServerNameResolver.DisplayCountry(current, serverName) ?? StringTable.CachedString1();
+                            RegionDisplay regionDisplay = DisplayForRegion(serverName, regionId);
+                            items.Add(new ComboBoxItem
                             {
                                 Content = regionDisplay.City,
                                 DataContext = regionDisplay,
-                                Tag = result2,
+                                Tag = serverId,
                                 IsEnabled = true,
                                 Uid = regionId
                             });
@@ -114,21 +114,21 @@ public partial class MainWindow : Window
                     SetServiceStatus(true);
                     _lastCatalogLoad = DateTimeOffset.UtcNow;
                     RegionSelector.Items.Clear();
-                    if (list.Count == 0)
+                    if (items.Count == 0)
                     {
                         ShowRegionPlaceholder(StringTable.GetString711());
                     }
                     else
                     {
-                        foreach (ComboBoxItem item in list)
+                        foreach (ComboBoxItem item in items)
                         {
                             RegionSelector.Items.Add(item);
                         }
                         // The selection tries, in order, the item whose Tag equals targetTag, then
                         // the item whose Uid matches the cached id ignoring case, then the first
                         // item. Tag is parsed through ToString because it is stored as an object.
-                        ComboBoxItem comboBoxItem = list.FirstOrDefault((ComboBoxItem region) => long.TryParse(region.Tag?.ToString(), out var value2) && value2 == targetTag) ?? list.FirstOrDefault((ComboBoxItem region) => string.Equals(region.Uid, StringTable.CachedString1(), StringComparison.OrdinalIgnoreCase)) ?? list[0];
-                        RegionSelector.SelectedItem = comboBoxItem;
+                        ComboBoxItem selectedItem = items.FirstOrDefault((ComboBoxItem region) => long.TryParse(region.Tag?.ToString(), out var tagId) && tagId == targetTag) ?? items.FirstOrDefault((ComboBoxItem region) => string.Equals(region.Uid, StringTable.CachedString1(), StringComparison.OrdinalIgnoreCase)) ?? items[0];
+                        RegionSelector.SelectedItem = selectedItem;
                         RefreshView();
                         // The region page is rebuilt only while it is on screen.
                         if (RegionPickerView.Visibility == Visibility.Visible)

@@ -281,34 +281,29 @@ namespace TunnelControl
                         {
                             return;
                         }
-                        string actionText = actionElement.GetString();
-                        if (actionText == null)
-                        {
-                            actionText = StringTable.GetString0();
-                        }
-                        action = actionText;
+                        action = actionElement.GetString() ?? StringTable.GetString0();
                         if (action == StringTable.GetString54())
                         {
-                            // A start request needs a profile object with string ip, token and
-                            // password values and a port that fits in an Int32; any missing or
-                            // mistyped field drops the request.
-                            if (!root.TryGetProperty(propertyName: StringTable.GetString95(), value: out JsonElement profileElement) || profileElement.ValueKind != JsonValueKind.Object || !profileElement.TryGetProperty(propertyName: StringTable.GetString96(), value: out JsonElement ipElement) || ipElement.ValueKind != JsonValueKind.String || !profileElement.TryGetProperty(propertyName: StringTable.GetString97(), value: out JsonElement portElement) || !portElement.TryGetInt32(value: out int port) || !profileElement.TryGetProperty(propertyName: StringTable.GetString98(), value: out JsonElement tokenElement) || tokenElement.ValueKind != JsonValueKind.String || !profileElement.TryGetProperty(propertyName: StringTable.GetString99(), value: out JsonElement passwordElement) || passwordElement.ValueKind != JsonValueKind.String)
+                            // A start request needs a profile object with string route exclusion,
+                            // username and password values and a port that fits in an Int32; any
+                            // missing or mistyped field drops the request.
+                            if (!root.TryGetProperty(propertyName: StringTable.GetString95(), value: out JsonElement profileElement) || profileElement.ValueKind != JsonValueKind.Object || !profileElement.TryGetProperty(propertyName: StringTable.GetString96(), value: out JsonElement routeExclusionElement) || routeExclusionElement.ValueKind != JsonValueKind.String || !profileElement.TryGetProperty(propertyName: StringTable.GetString97(), value: out JsonElement portElement) || !portElement.TryGetInt32(value: out int port) || !profileElement.TryGetProperty(propertyName: StringTable.GetString98(), value: out JsonElement usernameElement) || usernameElement.ValueKind != JsonValueKind.String || !profileElement.TryGetProperty(propertyName: StringTable.GetString99(), value: out JsonElement passwordElement) || passwordElement.ValueKind != JsonValueKind.String)
                             {
                                 return;
                             }
                             // The DNS server is optional: when absent or JSON null the profile
                             // gets null; any non-string value rejects the request.
-                            if (!profileElement.TryGetProperty(propertyName: StringTable.GetString100(), value: out JsonElement fingerprintElement) || fingerprintElement.ValueKind == JsonValueKind.Null)
+                            if (!profileElement.TryGetProperty(propertyName: StringTable.GetString100(), value: out JsonElement dnsServerElement) || dnsServerElement.ValueKind == JsonValueKind.Null)
                             {
-                                profile = new Dornefen.TunnelService.TunnelProfile(ipElement.GetString() ?? StringTable.GetString0(), port, tokenElement.GetString() ?? StringTable.GetString0(), passwordElement.GetString() ?? StringTable.GetString0(), null);
+                                profile = new Dornefen.TunnelService.TunnelProfile(routeExclusionElement.GetString() ?? StringTable.GetString0(), port, usernameElement.GetString() ?? StringTable.GetString0(), passwordElement.GetString() ?? StringTable.GetString0(), null);
                             }
                             else
                             {
-                                if (fingerprintElement.ValueKind != JsonValueKind.String)
+                                if (dnsServerElement.ValueKind != JsonValueKind.String)
                                 {
                                     return;
                                 }
-                                profile = new Dornefen.TunnelService.TunnelProfile(ipElement.GetString() ?? StringTable.GetString0(), port, tokenElement.GetString() ?? StringTable.GetString0(), passwordElement.GetString() ?? StringTable.GetString0(), fingerprintElement.GetString());
+                                profile = new Dornefen.TunnelService.TunnelProfile(routeExclusionElement.GetString() ?? StringTable.GetString0(), port, usernameElement.GetString() ?? StringTable.GetString0(), passwordElement.GetString() ?? StringTable.GetString0(), dnsServerElement.GetString());
                             }
                         }
                     }
@@ -322,12 +317,11 @@ namespace TunnelControl
                     lock (sync)
                     {
                         running = currentLauncher?.IsRunning ?? false;
-                        string s2 = action;
-                        if (!(s2 == StringTable.GetString101()))
+                        if (action != StringTable.GetString101())
                         {
-                            if (s2 != StringTable.GetString102())
+                            if (action != StringTable.GetString102())
                             {
-                                if (s2 != StringTable.GetString54())
+                                if (action != StringTable.GetString54())
                                 {
                                     // Unknown actions are answered, not dropped, with an error and
                                     // the current running flag.
