@@ -78,9 +78,9 @@ namespace Dornefen.Windows
             // Every size is drawn for a 104-unit design and scaled by dp, so a 52-pixel control
             // draws at half size.
             var dp = scale / 104;
-            var center = Math.Min(ActualWidth, ActualHeight) / 2;
+            var halfSize = Math.Min(ActualWidth, ActualHeight) / 2;
             var button = 17 * dp;
-            var center2 = new Point(ActualWidth / 2, ActualHeight / 2);
+            var center = new Point(ActualWidth / 2, ActualHeight / 2);
             var elapsed = _time.Elapsed.TotalMilliseconds;
             var state = ConnectionState;
             var color = state switch { BeaconState.Connecting => ConnectingGreen, BeaconState.Connected => ConnectedGreen, _ => DisconnectedGray };
@@ -91,9 +91,9 @@ namespace Dornefen.Windows
             var phase = elapsed % colorPeriod / colorPeriod;
             var halo = 0.96 + 0.08 * EasedPingPong(elapsed, distancePeriod);
             var accent = 0.7 + 0.3 * EasedPingPong(elapsed, accentPeriod);
-            FillCircle(dc, center2, center * 0.96, color, 0.035 * accent * alphaScale);
-            FillCircle(dc, center2, center * 0.70 * halo, color, 0.070 * accent * alphaScale);
-            FillCircle(dc, center2, center * 0.48 * halo, color, 0.110 * accent * alphaScale);
+            FillCircle(dc, center, halfSize * 0.96, color, 0.035 * accent * alphaScale);
+            FillCircle(dc, center, halfSize * 0.70 * halo, color, 0.070 * accent * alphaScale);
+            FillCircle(dc, center, halfSize * 0.48 * halo, color, 0.110 * accent * alphaScale);
             var waveCount = state == BeaconState.Connecting ? 4 : 3;
             for (var i = 0; i < waveCount; i++)
             {
@@ -101,7 +101,7 @@ namespace Dornefen.Windows
                 // 0.25, 0.5 and 0.75, so one ring is always starting while another fades out at
                 // the edge.
                 var wave = (phase + i / (double)waveCount) % 1;
-                var radius = button * 1.25 + (center * 0.92 - button * 1.25) * wave;
+                var radius = button * 1.25 + (halfSize * 0.92 - button * 1.25) * wave;
                 // The square makes a ring fade quickly as it grows; at wave 0.5 it shows a quarter
                 // of its starting opacity.
                 var alpha = (1 - wave) * (1 - wave) * 0.17 * alphaScale;
@@ -110,12 +110,12 @@ namespace Dornefen.Windows
                 // change tracking.
                 var pen = new Pen(MakeBrush(color, alpha), width);
                 pen.Freeze();
-                dc.DrawEllipse(null, pen, center2, radius, radius);
+                dc.DrawEllipse(null, pen, center, radius, radius);
             }
             var buttonRadius = button * halo;
-            FillCircle(dc, center2, buttonRadius * 1.30, color, (0.14 + 0.05 * accent) * alphaScale);
-            FillCircle(dc, center2, buttonRadius, color, 1);
-            FillCircle(dc, center2, buttonRadius * 0.12, Colors.White, 0.88);
+            FillCircle(dc, center, buttonRadius * 1.30, color, (0.14 + 0.05 * accent) * alphaScale);
+            FillCircle(dc, center, buttonRadius, color, 1);
+            FillCircle(dc, center, buttonRadius * 0.12, Colors.White, 0.88);
         }
 
         private static void FillCircle(DrawingContext dc, Point center, double radius, Color color, double alpha)

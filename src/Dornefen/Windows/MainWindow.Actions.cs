@@ -4,7 +4,7 @@
  * that are set before the first await and cleared in finally blocks. Device refresh and
  * subscription loading replace the shared _profile only when the returned PlanStatus is valid,
  * then redraw through UpdateSubscriptionView. Stopping the tunnel cancels its tokens, then
- * RecoverConnectionAsync disposes the tun engine, transport and device gate in that order before
+ * RecoverConnectionAsync disposes the tunnel client, transport and relay in that order before
  * closing the server session with the saved lease and access code.
  */
 using System;
@@ -108,11 +108,11 @@ public partial class MainWindow
     {
         // Each engine is disposed in its own try, so one failing disposal does not stop the rest,
         // and its field is cleared even when disposal throws.
-        if (_tunEngine is not null)
+        if (_tunnelClient is not null)
         {
-            try { await _tunEngine.DisposeAsync(); }
+            try { await _tunnelClient.DisposeAsync(); }
             catch (Exception) { }
-            _tunEngine = null;
+            _tunnelClient = null;
         }
 
         if (_xrayTransport is not null)
@@ -122,11 +122,11 @@ public partial class MainWindow
             _xrayTransport = null;
         }
 
-        if (_deviceGate is not null)
+        if (_tunnelRelay is not null)
         {
-            try { await _deviceGate.DisposeAsync(); }
+            try { await _tunnelRelay.DisposeAsync(); }
             catch (Exception) { }
-            _deviceGate = null;
+            _tunnelRelay = null;
         }
 
         // Lease and code are captured and the fields cleared before the await, so a concurrent or

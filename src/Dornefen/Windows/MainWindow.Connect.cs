@@ -72,8 +72,8 @@ public partial class MainWindow
 
                 // Only the two cached values are accepted for the saved region; any other value
                 // aborts with a ClientException.
-                string language = ReadSavedRegion();
-                if (language != StringTable.CachedString315() && language != StringTable.CachedString68())
+                string region = ReadSavedRegion();
+                if (region != StringTable.CachedString315() && region != StringTable.CachedString68())
                 {
                     throw new ClientException(StringTable.GetString648());
                 }
@@ -102,10 +102,10 @@ public partial class MainWindow
 
                 ReportError($"{StringTable.GetString654()}{serverId.ToString(System.Globalization.CultureInfo.InvariantCulture)}");
                 lastStage = StringTable.GetString655();
-                ReportError($"{StringTable.GetString656()}{serverId.ToString(System.Globalization.CultureInfo.InvariantCulture)}{StringTable.GetString657()}{language}");
+                ReportError($"{StringTable.GetString656()}{serverId.ToString(System.Globalization.CultureInfo.InvariantCulture)}{StringTable.GetString657()}{region}");
                 await WaitForUpdatePolicyAsync(ct);
                 ServerConnection lease = await CatalogClient
-                    .OpenVpnSessionAsync(accessCode, serverId, language, ct);
+                    .OpenVpnSessionAsync(accessCode, serverId, region, ct);
                 // The lease is stored before later steps can fail, and its SessionId is what the
                 // heartbeat uses once connected.
                 _vpnLease = lease;
@@ -116,36 +116,36 @@ public partial class MainWindow
                 // The relay is built from the parsed link and listens before anything else
                 // starts. The same payload and relay go to XrayRunner, and that XrayRunner instance
                 // is passed into SocksTunnelClient, so the transport must be started first.
-                _deviceGate = new TunnelRelay(payload);
-                _deviceGate.Start();
+                _tunnelRelay = new TunnelRelay(payload);
+                _tunnelRelay.Start();
                 ReportError(StringTable.GetString659());
                 lastStage = StringTable.GetString660();
                 ReportError(StringTable.GetString661());
                 _xrayTransport = new XrayRunner();
                 await _xrayTransport
-                    .StartAsync(payload, _deviceGate, ct);
+                    .StartAsync(payload, _tunnelRelay, ct);
                 ReportError(StringTable.GetString662());
 
                 lastStage = StringTable.GetString614();
                 ReportError(StringTable.GetString663());
                 await WaitForUpdatePolicyAsync(ct);
-                _tunEngine = new SocksTunnelClient();
+                _tunnelClient = new SocksTunnelClient();
                 // DNS status is reset on every attempt: _verifiedDns is set only after the probe
                 // succeeds, and _dnsProbeFailed only when the probe throws without cancellation.
                 _verifiedDns = null;
                 _dnsProbeFailed = false;
-                var dnsServers = ReadActiveDnsServer();
-                await _tunEngine.StartAsync(payload, _xrayTransport, ct, dnsServers);
+                var dnsServer = ReadActiveDnsServer();
+                await _tunnelClient.StartAsync(payload, _xrayTransport, ct, dnsServer);
                 // With no active DNS server the probe is skipped and _verifiedDns stays null. A
                 // probe failure while the token is still live becomes a ClientException, so it
                 // reaches the validation handler with its message, while a cancelled probe falls
                 // through to the cancellation handlers.
-                if (dnsServers is not null)
+                if (dnsServer is not null)
                 {
                     try
                     {
-                        await RunInBackgroundAsync(ct);
-                        _verifiedDns = dnsServers;
+                        await ProbeDnsAsync(ct);
+                        _verifiedDns = dnsServer;
                     }
                     catch (Exception exception) when (!ct.IsCancellationRequested)
                     {
@@ -157,7 +157,7 @@ public partial class MainWindow
 
                 ReportError(StringTable.GetString666());
                 lastStage = StringTable.GetString667();
-                await ExecuteCommandAsync(_deviceGate, _tunEngine, ct);
+                await VerifyTunnelTrafficAsync(_tunnelRelay, _tunnelClient, ct);
                 await WaitForUpdatePolicyAsync(ct);
                 // From here on the finally block no longer runs RecoverConnectionAsync.
                 _vpnConnected = true;
@@ -183,7 +183,7 @@ public partial class MainWindow
                 // finally disposes, so it outlives this method; its task is stored rather than
                 // awaited.
                 _vpnLifeCancel = new CancellationTokenSource();
-                _vpnHeartbeat = ActivateKeyAsync(accessCode,
+                _vpnHeartbeat = KeepSessionAliveAsync(accessCode,
                     _vpnLease.SessionId, _vpnLifeCancel.Token);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)

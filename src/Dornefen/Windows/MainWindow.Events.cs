@@ -3,8 +3,8 @@
  * per-user file paths under one local application-data folder, a single HTTP client with a
  * 12-second timeout, a region-code-to-country-name table and a set of fixed brushes. Update
  * download progress arrives through ApplyDownloadProgress, which converts byte counts into a
- * percent, a speed and a remaining-time label. A periodic health tick watches the tunnel engine,
- * transport and device gate while connected and stops the connection as soon as any of them is not
+ * percent, a speed and a remaining-time label. A periodic health tick watches the tunnel client,
+ * transport and relay while connected and stops the connection as soon as any of them is not
  * running. Refresh and reconnect handlers choose between reloading regions, refreshing service
  * status and checking for updates, based on connection state and how recently the catalog was
  * loaded.
@@ -224,7 +224,7 @@ public partial class MainWindow : Window
         // A null component counts as stopped, because ?. yields null and null != true; any one of
         // the three failing ends the session.
         if (_vpnConnected &&
-            (_tunEngine?.IsRunning != true || _xrayTransport?.IsRunning != true || _deviceGate?.IsListening != true))
+            (_tunnelClient?.IsRunning != true || _xrayTransport?.IsRunning != true || _tunnelRelay?.IsListening != true))
         {
             ReportError(StringTable.GetString404());
             // StopVpnAsync is called without awaiting, so the tick returns before shutdown

@@ -92,8 +92,8 @@ public partial class MainWindow : Window
     private HttpClient? _vpnHealthClient;
     private Task? _vpnStartTask;
     private Task? _vpnHeartbeat;
-    private TunnelRelay? _deviceGate;
-    private SocksTunnelClient? _tunEngine;
+    private TunnelRelay? _tunnelRelay;
+    private SocksTunnelClient? _tunnelClient;
     private XrayRunner? _xrayTransport;
     private ServerConnection? _vpnLease;
     private string? _vpnAccessCode;
