@@ -47,7 +47,7 @@ public partial class MainWindow : Window
         OpenRegionPageButton.Click += OpenRegionPage;
         ConnectButton.Click += OnConnectClicked;
         SubscriptionActivateButton.Click += StartActivation;
-        PolicyToggleButton.Click += OpenRegionSettings;
+        ChangeRegionButton.Click += OpenRegionSettings;
         DevicesToggleButton.Click += OnDevicesToggleClicked;
         RefreshDeviceInfoButton.Click += OnRefreshDeviceInfoClicked;
         DevicesActivateButton.Click += StartActivation;
